@@ -1,0 +1,6 @@
+namespace SyteRel.Core.EPiServer461.Web {
+    public class BrowseEPiServerTree {
+        
+        protected System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.ComponentModel;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+using StarSuite.Core;
+
+namespace SyteRel.Core.Web
+{
+	public class GoMail : System.Web.UI.Page
+	{
+		protected System.Web.UI.HtmlControls.HtmlForm Form1;
+
+		protected void Page_Load(object sender, EventArgs e)
+		{
+			int intMessageId = 0;
+			string strUrl = null;
+
+			string strIdentifier = null;
+			bool bLinkStat = true;
+
+			try
+			{
+				// read parameters
+				intMessageId = Convert.ToInt32(Request.QueryString.Get("mid"));
+				strUrl = Server.HtmlDecode(Request.QueryString.Get("url"));
+				strIdentifier = Request.QueryString.Get("id");
+				// op should be true for links in messages opened in mails, journals & fax
+				bLinkStat = Convert.ToBoolean(Request.QueryString.Get("op"));
+
+				if( (intMessageId!=0) && (strIdentifier != null) && (strUrl != null) )
+				{
+					// register click
+					Message rMessage = SyteRelHandler.GetMessage(intMessageId);
+
+					if(bLinkStat) // link in message opened
+					{
+						SyteRelHandler.AddOpenedMessage(rMessage, strIdentifier);
+					}
+					else // link clicked in message
+					{
+						SyteRelHandler.AddMessageLinkClick(rMessage, strIdentifier, strUrl);
+					}
+				}
+			}
+			catch(Exception exc)
+			{
+				LogHandler.WriteLogEntry(exc.Message, LogEntryType.Error);
+			}
+			finally
+			{
+				if(strUrl != null)
+				{
+					// redirect to url
+					Response.Redirect(strUrl);
+				}
+			}
+		}
+
+		protected override void OnInit(EventArgs e)
+		{
+			// CODEGEN: This call is required by the ASP.NET Web Form Designer.
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		///		Required method for Designer support - do not modify
+		///		the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{    
+		}
+	}
+}
