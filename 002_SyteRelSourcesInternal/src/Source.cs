@@ -378,8 +378,8 @@ namespace SyteRel.Sources.Internal
         
 
         /// <summary>
-        /// Columns expected: 0 id, 1 name, 2 recipient count, 4 created, 5 sent count. Column 3 is
-        /// not read. A null sent count becomes -1.
+        /// Columns expected: 0 id, 1 name, 2 recipient count, 4 created, 5 site id. Column 3 is
+        /// not read. A null site id (no site) becomes -1.
         /// </summary>
         private RecipientContainer ConstructRecipientContainer(DbDataReader r) {
             Guid id = r.GetGuid(0);
@@ -387,11 +387,11 @@ namespace SyteRel.Sources.Internal
             int recipientCount = r.GetInt32(2);
             DateTime created = r.GetDateTime(4);
 
-            int sentcount = -1;
+            int siteId = -1;
             if (!(r.IsDBNull(5)))
-                sentcount = r.GetInt32(5);
+                siteId = r.GetInt32(5);
             // The source ID comes from this instance, not from the row.
-            return new RecipientContainer(id, name, recipientCount, ID, created, sentcount);
+            return new RecipientContainer(id, name, recipientCount, ID, created, siteId);
         }
 
         private SyteRel.Core.Attribute ConstructAttribute(DbDataReader r) {
