@@ -22,6 +22,11 @@ namespace Broker
 			m_listener = new TcpListener(IPAddress.Loopback, port);
 		}
 
+		public int Port
+		{
+			get { return ((IPEndPoint)m_listener.LocalEndpoint).Port; }
+		}
+
 		public static void Main(string[] args)
 		{
 			new SmtpReceiver(int.Parse(args[0]), args[1]).Run();

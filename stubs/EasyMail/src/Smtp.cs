@@ -84,9 +84,10 @@ namespace Quiksoft.EasyMail.SMTP
 				mail.Subject = message.Subject;
 				mail.Headers.Add(message.CustomHeaders);
 				BodyPart part = (BodyPart)message.BodyParts[0];
-				mail.Body = part.Body;
-				mail.BodyEncoding = message.CharsetEncoding;
-				mail.BodyTransferEncoding = part.Encoding == BodyPartEncoding.Base64 ? TransferEncoding.Base64 : TransferEncoding.SevenBit;
+				// The one body part goes as the mail's only view, in the transfer encoding asked for.
+				AlternateView view = AlternateView.CreateAlternateViewFromString(part.Body, message.CharsetEncoding, MediaTypeNames.Text.Plain);
+				view.TransferEncoding = part.Encoding == BodyPartEncoding.Base64 ? TransferEncoding.Base64 : TransferEncoding.SevenBit;
+				mail.AlternateViews.Add(view);
 				client.Send(mail);
 			}
 		}
