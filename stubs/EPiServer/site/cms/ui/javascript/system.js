@@ -1,0 +1,1 @@
+// Stand-in of the CMS system script: the mail sources call nothing from it.
