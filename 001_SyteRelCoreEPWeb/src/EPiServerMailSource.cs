@@ -10,7 +10,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using EPiServer;
 using EPiServer.Core;
-using EPiServer.DataAbstraction;
 using SyteRel.Core.Web;
 
 namespace SyteRel.Core.EP.Web

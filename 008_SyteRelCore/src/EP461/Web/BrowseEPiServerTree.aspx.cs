@@ -10,7 +10,7 @@ namespace SyteRel.Core.EP461.Web
 	/// <summary>
 	/// BrowseEPiServerTree の概要の説明をします。
 	/// </summary>
-    public class BrowseEPiServerTree : EPiServer.SystemPage
+    public partial class BrowseEPiServerTree : EPiServer.SystemPage
 	{
         #region Controls
 

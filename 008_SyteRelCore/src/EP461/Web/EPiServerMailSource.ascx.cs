@@ -9,10 +9,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using EPiServer.WebControls;
-using EPiServer.Security;
-using EPiServer.SpecializedProperties;
 using EPiServer.Core;
-using EPiServer.PlugIn;
 
 using SyteRel.Core.Web;
 

@@ -1,5 +1,5 @@
-namespace SyteRel.Core.EPiServer461.Web {
-    public class BrowseEPiServerTree {
+namespace SyteRel.Core.EP461.Web {
+    public partial class BrowseEPiServerTree {
         
         protected System.Web.UI.HtmlControls.HtmlForm form1;
     }
