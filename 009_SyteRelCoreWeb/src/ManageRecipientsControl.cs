@@ -10,7 +10,7 @@ using StarSuite.Core;
 using StarSuite.Core.Globalization;
 using StarSuite.Core.Modules;
 using StarSuite.Core.Modules.Security;
-using StarSuite.Core.Settings;
+using static StarSuite.Core.Settings;
 
 using StarSuite.Security;
 

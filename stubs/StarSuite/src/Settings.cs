@@ -1,5 +1,5 @@
-// Stand-in of the StarSuite host's settings: finds the implementations of a type in the
-// loaded assemblies and in the application's bin folder.
+// Stand-in of the StarSuite host's settings: the security in force, and the implementations of a
+// type in the loaded assemblies and in the application's bin folder.
 using System;
 using System.Collections;
 using System.IO;
@@ -9,6 +9,13 @@ namespace StarSuite.Core
 {
 	public static class Settings
 	{
+		private static readonly StarSuite.Core.Modules.Security.SecurityHandler m_defaultSecurity = new StarSuite.Core.Modules.Security.SecurityHandler();
+
+		public static StarSuite.Core.Modules.Security.SecurityHandler DefaultSecurity
+		{
+			get { return m_defaultSecurity; }
+		}
+
 		/// <summary>
 		/// Creates one instance of each public, non-abstract class that implements or derives from
 		/// the type, in the assemblies of the application.

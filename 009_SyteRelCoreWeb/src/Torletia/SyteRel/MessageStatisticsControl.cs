@@ -7,7 +7,7 @@ using System.Web.UI.WebControls;
 using StarSuite.Core.Globalization;
 using StarSuite.Core.Modules;
 using StarSuite.Core.Modules.Security;
-using StarSuite.Core.Settings;
+using static StarSuite.Core.Settings;
 
 using StarSuite.Security;
 

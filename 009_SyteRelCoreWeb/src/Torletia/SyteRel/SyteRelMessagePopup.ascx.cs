@@ -6,7 +6,6 @@ namespace SyteRel.Core.Web.Torletia.SyteRel
 	using System.Web.UI.HtmlControls;
 
 	using StarSuite.Core;
-	using StarSuite.Core.Caching;
 	using StarSuite.Core.Globalization;
 	using StarSuite.Core.Modules.Security;
 	using StarSuite.Security;

@@ -1,0 +1,34 @@
+// Stand-in of the StarSuite host's translations: every *.xml file in the folder named by the
+// "StarSuiteTranslations" application setting (Lang in the application folder by default) holds
+// <text key="...">translation</text> elements. A key with no translation comes back as itself.
+using System;
+using System.Collections;
+using System.Configuration;
+using System.IO;
+using System.Xml;
+
+namespace StarSuite.Core.Globalization
+{
+	public static class GlobalizationHandler
+	{
+		private static Hashtable m_translations;
+
+		public static string GetTranslation(string key)
+		{
+			if (m_translations == null)
+			{
+				Hashtable translations = new Hashtable();
+				string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["StarSuiteTranslations"] ?? "Lang");
+				foreach (string file in Directory.GetFiles(folder, "*.xml"))
+				{
+					XmlDocument document = new XmlDocument();
+					document.Load(file);
+					foreach (XmlElement text in document.SelectNodes("//text[@key]"))
+						translations[text.GetAttribute("key")] = text.InnerText;
+				}
+				m_translations = translations;
+			}
+			return (string)m_translations[key] ?? key;
+		}
+	}
+}
