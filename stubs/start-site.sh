@@ -59,8 +59,13 @@ http {
 CONF
 nginx -c "$RUN/nginx.conf"
 
+answers() {
+  exec 3<>/dev/tcp/127.0.0.1/80 || return 1
+  printf 'GET /Admin.aspx HTTP/1.0\r\nHost: localhost\r\n\r\n' >&3
+  head -1 <&3 | grep -q ' 200 '
+}
 for i in $(seq 1 120); do
-  if [ "$(curl -s -o /dev/null -w '%{http_code}' http://localhost/Admin.aspx)" = 200 ]; then
+  if answers 2>/dev/null; then
     echo "SyteRel is running. Admin page: http://localhost/Admin.aspx"
     exit 0
   fi

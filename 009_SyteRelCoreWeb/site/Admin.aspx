@@ -1,7 +1,7 @@
-<%@ Page Language="C#" Inherits="StarSuite.Web.AdminPage" %>
+<%@ Page Language="C#" Inherits="StarSuite.Web.AdminPage" ValidateRequest="false" %>
 <html>
-<head><title>Administration</title>
-<style>body { font-family: sans-serif; font-size: 13px; } td, th { padding: 2px 6px; text-align: left; }</style>
+<head><meta http-equiv="Content-Type" content="text/html; charset=utf-8" /><title>Administration</title>
+<style>body { font-family: sans-serif; font-size: 13px; } td, th { padding: 2px 6px; text-align: left; } .aspNetDisabled { opacity: 0.5; pointer-events: none; }</style>
 </head>
 <body>
 <form id="formAdmin" runat="server">
