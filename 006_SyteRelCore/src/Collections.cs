@@ -5,11 +5,6 @@ namespace SyteRel.Core
 {
 	public class AttributeCollection : CollectionBase
 	{
-		public Attribute this[int index]
-		{
-			get { return (Attribute)List[index]; }
-		}
-
 		public int Add(Attribute attribute)
 		{
 			return List.Add(attribute);
@@ -49,11 +44,6 @@ namespace SyteRel.Core
 
 	public class RecipientSourceCollection : CollectionBase
 	{
-		public IRecipientSource this[int index]
-		{
-			get { return (IRecipientSource)List[index]; }
-		}
-
 		public int Add(IRecipientSource source)
 		{
 			return List.Add(source);
@@ -62,11 +52,6 @@ namespace SyteRel.Core
 
 	public class MessageCollection : CollectionBase
 	{
-		public Message this[int index]
-		{
-			get { return (Message)List[index]; }
-		}
-
 		public int Add(Message message)
 		{
 			return List.Add(message);
@@ -75,11 +60,6 @@ namespace SyteRel.Core
 
 	public class MessageLinkCollection : CollectionBase
 	{
-		public MessageLink this[int index]
-		{
-			get { return (MessageLink)List[index]; }
-		}
-
 		public int Add(MessageLink link)
 		{
 			return List.Add(link);

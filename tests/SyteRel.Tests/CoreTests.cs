@@ -47,7 +47,7 @@ namespace SyteRel.Tests
 			RecipientContainer list = Host.Import(Host.Unique("xml"), xml);
 			Recipient cai = list.GetRecipients()[0];
 			Assert.Equal("cai@example.com", cai.Email);
-			Assert.Equal("Lund", cai.Attributes[0].Value);
+			Assert.Equal("Lund", cai.Attributes.Cast<SyteRel.Core.Attribute>().Single().Value);
 		}
 
 		[Fact]
@@ -104,7 +104,7 @@ namespace SyteRel.Tests
 
 			Recipient found = Host.Standard.GetRecipient(bo.ID);
 			Assert.Equal(list.ID, found.ContainerId);
-			Assert.Equal("Berg", found.Attributes[1].Value);
+			Assert.Equal("Berg", found.Attributes.Cast<SyteRel.Core.Attribute>().Last().Value);
 			Host.Standard.UnsubcribeRecipient(found, true);
 			Assert.True(Host.Standard.GetRecipient(bo.ID).IsUnsubscribed);
 			Host.Standard.UnsubcribeRecipient(found, false);

@@ -72,11 +72,6 @@ namespace StarSuite.Core.Data
 				return command.ExecuteScalar();
 		}
 
-		public static object GetScalar(string procedure, params object[] args)
-		{
-			return GetScalar(true, procedure, args);
-		}
-
 		public static int ExecuteNonQuery(bool storedProcedure, string procedure, params object[] args)
 		{
 			using (DbCommand command = ProcedureCommand(procedure, args))

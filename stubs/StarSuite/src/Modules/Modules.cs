@@ -24,18 +24,8 @@ namespace StarSuite.Core.Modules
 	[AttributeUsage(AttributeTargets.Class)]
 	public class ModuleDisplayAttribute : Attribute
 	{
-		private bool m_showInAdministration;
-		private bool m_showInMenu;
-
 		public ModuleDisplayAttribute(bool showInAdministration, bool showInMenu)
 		{
-			m_showInAdministration = showInAdministration;
-			m_showInMenu = showInMenu;
-		}
-
-		public bool ShowInAdministration
-		{
-			get { return m_showInAdministration; }
 		}
 	}
 
