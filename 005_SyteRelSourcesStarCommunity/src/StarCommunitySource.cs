@@ -5,7 +5,6 @@ using System.Data.Common;
 
 using StarSuite.Core;
 using StarSuite.Core.Data;
-using StarSuite.Core.Cache;
 using StarSuite.Core.Modules;
 using StarSuite.Core.Modules.Security;
 
