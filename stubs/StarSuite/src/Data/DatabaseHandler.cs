@@ -146,7 +146,14 @@ namespace StarSuite.Core.Data
 			protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
 			{
 				MySqlCommand command = Build();
-				return command.ExecuteReader(command.Transaction == null ? CommandBehavior.CloseConnection : behavior);
+				if (command.Transaction == null)
+					return command.ExecuteReader(CommandBehavior.CloseConnection);
+				// On the thread's transaction the rows are read at once, so that further commands can
+				// run on its connection while the caller reads them.
+				DataTable rows = new DataTable();
+				using (MySqlDataReader reader = command.ExecuteReader(behavior))
+					rows.Load(reader);
+				return rows.CreateDataReader();
 			}
 
 			public override int ExecuteNonQuery()
