@@ -39,7 +39,7 @@ namespace SyteRel.Tests
 		/// </summary>
 		private static User[] AddSiteWithUsers(out RecipientContainer list, out Site site)
 		{
-			Source.ToString();
+			Host.Start();
 			site = SiteHandler.AddSite(Host.Unique("community"));
 			User[] users = { AddUser("Ann", site, true, Guid.NewGuid().ToString()), AddUser("Ben", site, true), AddUser("Cid", site, false), AddUser("Dan", null, true) };
 			list = Source.GetRecipientContainers(site)[0];
