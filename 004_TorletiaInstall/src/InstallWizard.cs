@@ -200,7 +200,7 @@ namespace Torletia.Install
         private void InstallWizard_FinishClicked(object sender, EventArgs e)
         {
             // Relative path, resolved against the current working directory.
-            if (Directory.Exists("Setup Data\\"))
+            if (Directory.Exists(Path.GetFullPath("Setup Data\\")))
             {
                 try
                 {
