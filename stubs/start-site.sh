@@ -22,7 +22,9 @@ done
 sleep 1
 
 rm -rf "$ROOT"
-cp -rL 009_SyteRelCoreWeb/site "$ROOT"
+cp -r 009_SyteRelCoreWeb/site "$ROOT"
+# the parts' settings files (Torletia/SyteRel/*.config)
+for d in 0*/Torletia; do cp -r "$d" "$ROOT/"; done
 mkdir -p "$ROOT/bin"
 cp 009_SyteRelCoreWeb/bin/Debug/*.dll "$ROOT/bin/"
 # recipient and mail sources of the other parts, and what they need

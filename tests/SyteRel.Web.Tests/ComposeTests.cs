@@ -23,7 +23,8 @@ namespace SyteRel.Web.Tests
 		}
 
 		/// <summary>
-		/// Posts the page and returns the answer and the order mail the broker got from it, or null.
+		/// Posts the page and returns the answer and the order mail the broker got from it, or
+		/// null.
 		/// </summary>
 		private static string Send(string html, out XmlDocument order, params string[] changes)
 		{
@@ -127,7 +128,7 @@ namespace SyteRel.Web.Tests
 		}
 
 		[Fact]
-		public void SiteChoiceRelistsAndRightsGateSending()
+		public void SourceAndSiteChoiceRelistAndRightsGateSending()
 		{
 			Site site = SiteHandler.AddSite(Web.Unique("compose site"));
 			string global = Web.Unique("global"), local = Web.Unique("local");
@@ -137,6 +138,10 @@ namespace SyteRel.Web.Tests
 			Assert.Contains(">" + global + "<", html);
 			html = Web.Html(Web.Post(Url, html, "dropDownListSite=" + site.ID, "__EVENTTARGET=dropDownListSite"));
 			Assert.Contains(">" + local + "<", html);
+			Assert.DoesNotContain(">" + global + "<", html);
+			string other = Regex.Match(html, "value=\"([^\"]*)\">StarCommunity<").Groups[1].Value;
+			html = Web.Html(Web.Post(Url, html, "dropDownListSources=" + other, "dropDownListSite=-1", "__EVENTTARGET=dropDownListSources"));
+			Assert.Contains(">All users<", html);
 			Assert.DoesNotContain(">" + global + "<", html);
 			try
 			{

@@ -10,6 +10,11 @@ namespace SyteRel.Web.Tests
 {
 	public class SiteTests
 	{
+		private static string Days(string html)
+		{
+			return System.Text.RegularExpressions.Regex.Match(html, "dropDownListSentDayStart\".*?</select>", System.Text.RegularExpressions.RegexOptions.Singleline).Value;
+		}
+
 		[Fact]
 		public void AdminPageShowsMenuWithTarget()
 		{
@@ -38,7 +43,7 @@ namespace SyteRel.Web.Tests
 
 			html = Web.Html(url);
 			HttpResponseMessage download = Web.Post(url, html, Web.RowButton(html, global, "buttonDownload") + "=Download");
-			Assert.Contains(global + ".txt", download.Content.Headers.ContentDisposition?.ToString() ?? download.Headers.ToString() + download.Content.Headers);
+			Assert.Contains(global + ".txt", download.Content.Headers.ContentDisposition.ToString());
 			Assert.Equal("a@example.com\tAnna\tBerg\nb@example.com\tBo\tEk\n", download.Content.ReadAsStringAsync().Result.Replace("\r\n", "\n"));
 
 			Web.Post(url, html, Web.RowButton(html, global, "buttonRemove") + "=Remove");
@@ -49,7 +54,7 @@ namespace SyteRel.Web.Tests
 		}
 
 		[Fact]
-		public void ImportFromPageIsRefusedByLicenceAndLogged()
+		public void ImportIsRefusedByLicenceAndOfferedOnlyForSourcesThatImport()
 		{
 			string name = Web.Unique("import"), url = Web.Control("ManageRecipientsControl");
 			string html = Web.Html(url);
@@ -57,7 +62,11 @@ namespace SyteRel.Web.Tests
 				Web.Html(Web.PostFile(url, html, "fileImport", "email;Name\nd@example.com;Di\n", "textBoxImportName=" + name, "buttonImportRecipients=Import recipients"))));
 			Assert.Contains("Could not import recipients to '" + name + "': No valid licence", log);
 			Assert.Null(Web.Standard.GetRecipientContainer(name));
-			Assert.Contains("Manage recipients", Web.Html(url));
+
+			html = Web.Html(url);
+			Assert.Contains("panelImport", html);
+			string other = System.Text.RegularExpressions.Regex.Match(html, "value=\"([^\"]*)\">StarCommunity<").Groups[1].Value;
+			Assert.DoesNotContain("panelImport", Web.Html(Web.Post(url, html, "dropDownListSource=" + other, "__EVENTTARGET=dropDownListSource")));
 		}
 
 		[Fact]
@@ -95,10 +104,10 @@ namespace SyteRel.Web.Tests
 			html = Web.Html(Web.Post(url, html, "dropDownListRecipientSource=" + list.Source.ID, "__EVENTTARGET=dropDownListRecipientSource"));
 			html = Web.Html(Web.Post(url, html, "dropDownListRecipientContainer=" + list.ID, "__EVENTTARGET=dropDownListRecipientContainer"));
 			Assert.Contains(listed, html);
-			Assert.DoesNotContain("<option value=\"31\">", html);
+			Assert.DoesNotContain("\"31\"", Days(html));
 			html = Web.Html(Web.Post(url, html, "dropDownListSentYearStart=2001", "dropDownListSentMonthStart=02", "__EVENTTARGET=dropDownListSentMonthStart"));
-			Assert.Contains("<option value=\"28\">", html);
-			Assert.DoesNotContain("<option value=\"29\">", html);
+			Assert.Contains("\"28\"", Days(html));
+			Assert.DoesNotContain("\"29\"", Days(html));
 
 			// from today to the year's end, then in January 2000
 			string year = DateTime.Today.Year.ToString();

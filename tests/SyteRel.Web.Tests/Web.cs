@@ -8,7 +8,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using StarSuite.Core;
 using StarSuite.Core.Modules;
 using SyteRel.Core;
 using Xunit;
@@ -18,19 +17,15 @@ using Xunit;
 namespace SyteRel.Web.Tests
 {
 	/// <summary>
-	/// Talks to the site that stubs/start-site.sh runs on http://localhost/, replaying forms as a
-	/// browser posts them, and makes test data behind the licence check.
+	/// Talks to the site that stubs/start-site.sh runs on http://localhost/, posting forms as a
+	/// browser does, and makes test data behind the licence check.
 	/// </summary>
 	internal static class Web
 	{
-		/// <summary>
-		/// A change with this value leaves the field out, as a browser does for an unchecked box.
-		/// </summary>
-		public const string Unchecked = "\0";
+		public const string Unchecked = "\0"; // a change to this leaves the field out
 		public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
-		public static readonly string Log = Path.Combine(Root, "site", "StarSuite.log");
 		private static readonly HttpClient m_client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri("http://localhost/") };
-		private static bool m_started;
+		private static IRecipientSource m_standard;
 
 		private static string FindRoot(string dir)
 		{
@@ -60,8 +55,8 @@ namespace SyteRel.Web.Tests
 		}
 
 		/// <summary>
-		/// Posts the page's form with its fields as a browser sends them, changed by "name=value"
-		/// pairs; a name stands for the field whose name ends with "$" + name.
+		/// Posts the page's form changed by "name=value" pairs, a name standing for the field or
+		/// postback target whose name ends with "$" + name.
 		/// </summary>
 		public static HttpResponseMessage Post(string url, string html, params string[] changes)
 		{
@@ -77,36 +72,36 @@ namespace SyteRel.Web.Tests
 			return m_client.PostAsync(Action(url, html), form).Result;
 		}
 
-		private static List<KeyValuePair<string, string>> Form(string html, string[] changes)
+		private static Dictionary<string, string> Form(string html, string[] changes)
 		{
-			List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>();
+			Dictionary<string, string> fields = new Dictionary<string, string>();
 			foreach (Match input in Regex.Matches(html, "<input [^>]*>"))
 			{
-				string type = Attr(input.Value, "type");
-				if (type != "submit" && type != "file" && ((type != "checkbox" && type != "radio") || input.Value.Contains("checked")) && Attr(input.Value, "name") != null)
-					fields.Add(Pair(Attr(input.Value, "name"), WebUtility.HtmlDecode(Attr(input.Value, "value") ?? (type == "checkbox" ? "on" : ""))));
+				string type = Attr(input.Value, "type"), name = Attr(input.Value, "name");
+				if (name != null && type != "submit" && type != "file" && (type != "checkbox" || input.Value.Contains("checked")))
+					fields[name] = WebUtility.HtmlDecode(Attr(input.Value, "value") ?? (type == "checkbox" ? "on" : ""));
 			}
 			foreach (Match select in Regex.Matches(html, "<select name=\"([^\"]*)\".*?</select>", RegexOptions.Singleline))
 			{
-				Match option = Regex.Match(select.Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
-				fields.Add(Pair(select.Groups[1].Value, option.Success ? option.Groups[1].Value : Regex.Match(select.Value, "<option value=\"([^\"]*)\"").Groups[1].Value));
+				Match selected = Regex.Match(select.Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
+				fields[select.Groups[1].Value] = (selected.Success ? selected : Regex.Match(select.Value, "<option value=\"([^\"]*)\"")).Groups[1].Value;
 			}
 			foreach (Match area in Regex.Matches(html, "<textarea name=\"([^\"]*)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
-				fields.Add(Pair(area.Groups[1].Value, WebUtility.HtmlDecode(area.Groups[2].Value)));
+				fields[area.Groups[1].Value] = WebUtility.HtmlDecode(area.Groups[2].Value);
 			foreach (string change in changes)
 			{
-				int eq = change.IndexOf('=');
-				string name = Name(html, change.Substring(0, eq)), value = change.Substring(eq + 1);
-				fields.RemoveAll(f => f.Key == name);
+				string name = Name(html, change.Substring(0, change.IndexOf('='))), value = change.Substring(change.IndexOf('=') + 1);
+				fields.Remove(name);
 				if (value != Unchecked)
-					fields.Add(Pair(name, name == "__EVENTTARGET" ? Name(html, value) : value));
+					fields[name] = name == "__EVENTTARGET" ? Name(html, value) : value;
 			}
 			return fields;
 		}
 
 		private static string Action(string url, string html)
 		{
-			return url.Split('?')[0].Substring(0, url.Split('?')[0].LastIndexOf('/') + 1) + WebUtility.HtmlDecode(Regex.Match(html, "<form [^>]*action=\"([^\"]*)\"").Groups[1].Value);
+			string path = url.Split('?')[0];
+			return path.Substring(0, path.LastIndexOf('/') + 1) + WebUtility.HtmlDecode(Regex.Match(html, "<form [^>]*action=\"([^\"]*)\"").Groups[1].Value);
 		}
 
 		public static string Name(string html, string suffix)
@@ -119,11 +114,17 @@ namespace SyteRel.Web.Tests
 		}
 
 		/// <summary>
-		/// The name of the button that follows the text in the page (a button in a list's row).
+		/// The name of the first such button after the text (a button in a list's row).
 		/// </summary>
 		public static string RowButton(string html, string text, string button)
 		{
 			return Name(html.Substring(html.IndexOf(text)), button);
+		}
+
+		private static string Attr(string tag, string name)
+		{
+			Match m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
+			return m.Success ? m.Groups[1].Value : null;
 		}
 
 		/// <summary>
@@ -137,8 +138,7 @@ namespace SyteRel.Web.Tests
 				socket.Connect("localhost", 80);
 				socket.Send(Encoding.ASCII.GetBytes("POST /" + path + " HTTP/1.0\r\nHost: localhost\r\nContent-Type: application/x-www-form-urlencoded\r\n"
 					+ "Content-Length: " + body.Length + "\r\n\r\n" + body));
-				using (StreamReader reader = new StreamReader(new NetworkStream(socket)))
-					return reader.ReadToEnd();
+				return new StreamReader(new NetworkStream(socket)).ReadToEnd();
 			}
 		}
 
@@ -147,13 +147,14 @@ namespace SyteRel.Web.Tests
 		/// </summary>
 		public static string Logged(Action action)
 		{
-			long length = File.Exists(Log) ? new FileInfo(Log).Length : 0;
+			string log = Path.Combine(Root, "site", "StarSuite.log");
+			long length = File.Exists(log) ? new FileInfo(log).Length : 0;
 			action();
 			Thread.Sleep(300);
-			using (FileStream log = new FileStream(Log, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
+			using (FileStream stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
-				log.Seek(length, SeekOrigin.Begin);
-				return new StreamReader(log).ReadToEnd();
+				stream.Seek(length, SeekOrigin.Begin);
+				return new StreamReader(stream).ReadToEnd();
 			}
 		}
 
@@ -165,42 +166,26 @@ namespace SyteRel.Web.Tests
 		{
 			string config = Path.Combine(Root, "site", "web.config");
 			File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "(key=\"StarSuiteRights\" value=\")[^\"]*", "${1}" + rights));
-			for (int i = 0; i < 120; i++)
+			for (int i = 0; i < 120; i++, Thread.Sleep(500))
 			{
 				try
 				{
 					HttpResponseMessage page = Get(Control("ManageRecipientsControl"));
-					string html = page.Content.ReadAsStringAsync().Result;
-					if (rights == "" ? page.StatusCode == HttpStatusCode.Forbidden
-						: page.StatusCode == HttpStatusCode.OK && html.Contains("panelImport\" class=\"aspNetDisabled") == (rights == "Read"))
+					if (rights == "" ? page.StatusCode == HttpStatusCode.Forbidden : page.StatusCode == HttpStatusCode.OK
+						&& page.Content.ReadAsStringAsync().Result.Contains("panelImport\" class=\"aspNetDisabled") == (rights == "Read"))
 						return;
 				}
 				catch (AggregateException)
 				{
 					// the site is restarting
 				}
-				Thread.Sleep(500);
 			}
 			Assert.Fail("the site did not take the rights " + rights);
 		}
 
-		/// <summary>
-		/// The order mails the broker stand-in received from the site.
-		/// </summary>
 		public static string[] Mails()
 		{
-			return Directory.GetFiles(Path.Combine(Root, "run", "mail"), "*.eml").OrderBy(f => f).ToArray();
-		}
-
-		public static IRecipientSource Standard
-		{
-			get
-			{
-				if (!m_started)
-					new SyteRelModule().OnApplicationStart(new ModuleContext());
-				m_started = true;
-				return SyteRelModule.GetRecipientSource("Standard");
-			}
+			return Directory.GetFiles(Path.Combine(Root, "run", "mail"), "*.eml");
 		}
 
 		public static string Unique(string prefix)
@@ -208,8 +193,18 @@ namespace SyteRel.Web.Tests
 			return prefix + " " + Guid.NewGuid().ToString("N").Substring(0, 8);
 		}
 
+		public static IRecipientSource Standard
+		{
+			get
+			{
+				if (m_standard == null)
+					new SyteRelModule().OnApplicationStart(new ModuleContext());
+				return m_standard = SyteRelModule.GetRecipientSource("Standard");
+			}
+		}
+
 		/// <summary>
-		/// A Standard list of recipients given as "email;attribute value;...", with attributes a1, a2...
+		/// A Standard list of recipients given as "email;value;...", with attributes a1, a2...
 		/// </summary>
 		public static RecipientContainer List(string name, ISite site, params string[] recipients)
 		{
@@ -227,23 +222,13 @@ namespace SyteRel.Web.Tests
 		}
 
 		/// <summary>
-		/// Sends a message to the list (the site's broker stand-in gets the order mail) and returns it as archived.
+		/// Sends a message to the list through the site's broker stand-in and returns it as
+		/// archived.
 		/// </summary>
 		public static Message Sent(string subject, RecipientContainer list, string html = "<p>Hello</p>")
 		{
 			SyteRelHandler.Send(new Message(subject, "Hello", html, list, "news@localhost", "News"), false);
 			return SyteRelHandler.SearchMessages(null, null, null, subject, DateTime.MinValue, DateTime.MinValue).Cast<Message>().Single();
-		}
-
-		private static string Attr(string tag, string name)
-		{
-			Match m = Regex.Match(tag, "\\s" + name + "=\"([^\"]*)\"");
-			return m.Success ? m.Groups[1].Value : null;
-		}
-
-		private static KeyValuePair<string, string> Pair(string key, string value)
-		{
-			return new KeyValuePair<string, string>(key, value);
 		}
 	}
 }
