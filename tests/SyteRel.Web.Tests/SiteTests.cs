@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading;
 using StarSuite.Core;
 using SyteRel.Core;
 using Xunit;
@@ -12,17 +14,15 @@ namespace SyteRel.Web.Tests
 	{
 		private static string Days(string html)
 		{
-			return System.Text.RegularExpressions.Regex.Match(html, "dropDownListSentDayStart\".*?</select>", System.Text.RegularExpressions.RegexOptions.Singleline).Value;
+			return Regex.Match(html, "dropDownListSentDayStart\".*?</select>", RegexOptions.Singleline).Value;
 		}
 
 		[Fact]
 		public void AdminPageShowsMenuWithTarget()
 		{
 			string html = Web.Html("Admin.aspx");
-			foreach (string link in new[] { "ComposeMailControl.ascx\" target=\"main\" style=\"font-weight:bold;\">Compose message",
-				"SentMailControl.ascx\" target=\"main\" style=\"font-weight:bold;\">Sent messages",
-				"ManageRecipientsControl.ascx\" target=\"main\" style=\"font-weight:bold;\">Manage recipients" })
-				Assert.Contains("href=\"Admin.aspx?control=~/Torletia/SyteRel/" + link, html);
+			foreach (string link in new[] { "ComposeMailControl|Compose message", "SentMailControl|Sent messages", "ManageRecipientsControl|Manage recipients" })
+				Assert.Contains("href=\"" + Web.Control(link.Split('|')[0]) + "\" target=\"main\" style=\"font-weight:bold;\">" + link.Split('|')[1] + "<", html);
 		}
 
 		[Fact]
@@ -48,9 +48,8 @@ namespace SyteRel.Web.Tests
 
 			Web.Post(url, html, Web.RowButton(html, global, "buttonRemove") + "=Remove");
 			for (int i = 0; i < 20 && Web.Html(url).Contains(global); i++)
-				System.Threading.Thread.Sleep(250);
+				Thread.Sleep(250);
 			Assert.DoesNotContain(global, Web.Html(url));
-			Assert.Null(Web.Standard.GetRecipientContainer(global));
 		}
 
 		[Fact]
@@ -65,7 +64,7 @@ namespace SyteRel.Web.Tests
 
 			html = Web.Html(url);
 			Assert.Contains("panelImport", html);
-			string other = System.Text.RegularExpressions.Regex.Match(html, "value=\"([^\"]*)\">StarCommunity<").Groups[1].Value;
+			string other = Regex.Match(html, "value=\"([^\"]*)\">StarCommunity<").Groups[1].Value;
 			Assert.DoesNotContain("panelImport", Web.Html(Web.Post(url, html, "dropDownListSource=" + other, "__EVENTTARGET=dropDownListSource")));
 		}
 

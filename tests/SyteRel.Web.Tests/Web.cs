@@ -55,12 +55,12 @@ namespace SyteRel.Web.Tests
 		}
 
 		/// <summary>
-		/// Posts the page's form changed by "name=value" pairs, a name standing for the field or
-		/// postback target whose name ends with "$" + name.
+		/// Posts the page's form back to its address, changed by "name=value" pairs, a name standing
+		/// for the field or postback target whose name ends with "$" + name.
 		/// </summary>
 		public static HttpResponseMessage Post(string url, string html, params string[] changes)
 		{
-			return m_client.PostAsync(Action(url, html), new FormUrlEncodedContent(Form(html, changes))).Result;
+			return m_client.PostAsync(url, new FormUrlEncodedContent(Form(html, changes))).Result;
 		}
 
 		public static HttpResponseMessage PostFile(string url, string html, string fileField, string content, params string[] changes)
@@ -69,7 +69,7 @@ namespace SyteRel.Web.Tests
 			foreach (KeyValuePair<string, string> field in Form(html, changes))
 				form.Add(new StringContent(field.Value), "\"" + field.Key + "\"");
 			form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(content)), "\"" + Name(html, fileField) + "\"", "\"recipients.txt\"");
-			return m_client.PostAsync(Action(url, html), form).Result;
+			return m_client.PostAsync(url, form).Result;
 		}
 
 		private static Dictionary<string, string> Form(string html, string[] changes)
@@ -96,12 +96,6 @@ namespace SyteRel.Web.Tests
 					fields[name] = name == "__EVENTTARGET" ? Name(html, value) : value;
 			}
 			return fields;
-		}
-
-		private static string Action(string url, string html)
-		{
-			string path = url.Split('?')[0];
-			return path.Substring(0, path.LastIndexOf('/') + 1) + WebUtility.HtmlDecode(Regex.Match(html, "<form [^>]*action=\"([^\"]*)\"").Groups[1].Value);
 		}
 
 		public static string Name(string html, string suffix)
