@@ -16,10 +16,11 @@ dotnet build SyteRel.slnx -v q -nologo
 
 mkdir -p "$RUN/mail"
 for p in "$RUN"/*.pid; do
-  [ -f "$p" ] && kill "$(cat "$p")" 2>/dev/null || true
-  rm -f "$p"
+  [ -f "$p" ] || continue
+  pid=$(cat "$p"); rm -f "$p"
+  kill "$pid" 2>/dev/null || continue
+  for i in $(seq 1 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
 done
-sleep 1
 
 rm -rf "$ROOT"
 cp -r 009_SyteRelCoreWeb/site "$ROOT"
