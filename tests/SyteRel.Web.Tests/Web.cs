@@ -60,7 +60,8 @@ namespace SyteRel.Web.Tests
 		/// </summary>
 		public static HttpResponseMessage Post(string url, string html, params string[] changes)
 		{
-			return m_client.PostAsync(url, new FormUrlEncodedContent(Form(html, changes))).Result;
+			string body = String.Join("&", Form(html, changes).Select(f => WebUtility.UrlEncode(f.Key) + "=" + WebUtility.UrlEncode(f.Value)));
+			return m_client.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/x-www-form-urlencoded")).Result;
 		}
 
 		public static HttpResponseMessage PostFile(string url, string html, string fileField, string content, params string[] changes)
