@@ -72,11 +72,6 @@ namespace StarSuite.Core.Data
 				return command.ExecuteScalar();
 		}
 
-		public static object GetScalar(string procedure, params object[] args)
-		{
-			return GetScalar(true, procedure, args);
-		}
-
 		public static int ExecuteNonQuery(bool storedProcedure, string procedure, params object[] args)
 		{
 			using (DbCommand command = ProcedureCommand(procedure, args))
@@ -146,7 +141,14 @@ namespace StarSuite.Core.Data
 			protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
 			{
 				MySqlCommand command = Build();
-				return command.ExecuteReader(command.Transaction == null ? CommandBehavior.CloseConnection : behavior);
+				if (command.Transaction == null)
+					return command.ExecuteReader(CommandBehavior.CloseConnection);
+				// On the thread's transaction the rows are read at once, so that further commands can
+				// run on its connection while the caller reads them.
+				DataTable rows = new DataTable();
+				using (MySqlDataReader reader = command.ExecuteReader(behavior))
+					rows.Load(reader);
+				return rows.CreateDataReader();
 			}
 
 			public override int ExecuteNonQuery()

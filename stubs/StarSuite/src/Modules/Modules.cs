@@ -25,14 +25,15 @@ namespace StarSuite.Core.Modules
 	public class ModuleDisplayAttribute : Attribute
 	{
 		private bool m_showInAdministration;
-		private bool m_showInMenu;
 
 		public ModuleDisplayAttribute(bool showInAdministration, bool showInMenu)
 		{
 			m_showInAdministration = showInAdministration;
-			m_showInMenu = showInMenu;
 		}
 
+		/// <summary>
+		/// Read by the host's admin page.
+		/// </summary>
 		public bool ShowInAdministration
 		{
 			get { return m_showInAdministration; }
