@@ -24,6 +24,8 @@ done
 
 rm -rf "$ROOT"
 cp -r 009_SyteRelCoreWeb/site "$ROOT"
+# the other parts' and the stand-ins' site files (mail source views, the CMS stand-in's pages)
+for d in 00[1-8]_*/site stubs/*/site; do cp -r "$d/." "$ROOT/"; done
 # the parts' settings files (Torletia/SyteRel/*.config)
 for d in 0*/Torletia; do cp -r "$d" "$ROOT/"; done
 mkdir -p "$ROOT/bin"
