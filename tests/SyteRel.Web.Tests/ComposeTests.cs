@@ -17,7 +17,7 @@ namespace SyteRel.Web.Tests
 		/// <summary>
 		/// Fills in the settings and goes on to the advanced settings tab, as the Next links do.
 		/// </summary>
-		private static string Advanced(RecipientContainer list, string subject, params string[] changes)
+		internal static string Advanced(RecipientContainer list, string subject, params string[] changes)
 		{
 			return Web.Html(Web.Post(Url, Web.Html(Url), new[] { "tabStripTabs=3|1111", "dropDownListRecipients=" + list.ID, "textBoxSubject=" + subject }.Concat(changes).ToArray()));
 		}
@@ -26,7 +26,7 @@ namespace SyteRel.Web.Tests
 		/// Posts the page and returns the answer and the order mail the broker got from it, or
 		/// null.
 		/// </summary>
-		private static string Send(string html, out XmlDocument order, params string[] changes)
+		internal static string Send(string html, out XmlDocument order, params string[] changes)
 		{
 			string[] before = Web.Mails();
 			html = Web.Html(Web.Post(Url, html, changes));
@@ -42,7 +42,7 @@ namespace SyteRel.Web.Tests
 			return html;
 		}
 
-		private static string Text(XmlDocument order, string name)
+		internal static string Text(XmlDocument order, string name)
 		{
 			return order.SelectSingleNode("//" + name)?.InnerText;
 		}
@@ -156,32 +156,6 @@ namespace SyteRel.Web.Tests
 			{
 				Web.SetRights("Read,Administrate");
 			}
-		}
-
-		[Fact]
-		public void ComposeToStarCommunityListSendsItsSubscribedUsers()
-		{
-			Assert.NotNull(Web.Standard);
-			Site site = SiteHandler.AddSite(Web.Unique("community site"));
-			string[] emails = new[] { true, true, false }.Select(subscribed =>
-			{
-				StarCommunity.Core.Modules.Security.User user = (StarCommunity.Core.Modules.Security.User)StarCommunity.Core.StarCommunitySystem.CurrentContext.DefaultSecurity.NewUser;
-				user.GivenName = "Ann";
-				user.EMail = Web.Unique("ann").Replace(' ', '.') + "@example.com";
-				user.SetAttributeValue<bool>("SyteRelUserSubscribed", site, subscribed);
-				StarCommunity.Core.StarCommunitySystem.CurrentContext.DefaultSecurity.UpdateUser(user);
-				return user.EMail;
-			}).ToArray();
-			RecipientContainer list = SyteRelModule.GetRecipientSource("StarCommunity").GetRecipientContainers(site)[0];
-
-			string html = Web.Html(Url);
-			html = Web.Html(Web.Post(Url, html, "dropDownListSources=" + list.Source.ID, "__EVENTTARGET=dropDownListSources"));
-			html = Web.Html(Web.Post(Url, html, "dropDownListSite=" + site.ID, "__EVENTTARGET=dropDownListSite"));
-			Assert.Contains(">All users on " + site.Name + "<", html);
-			html = Web.Html(Web.Post(Url, html, "tabStripTabs=3|1111", "dropDownListRecipients=" + list.ID, "textBoxSubject=" + Web.Unique("community"), "radEditorHTML=<p>Hi</p>"));
-			XmlDocument order;
-			Assert.Contains("The message was sent to 2 recipients.", Send(html, out order, "buttonSend=Send"));
-			Assert.Equal(emails.Take(2).OrderBy(e => e), Recipients(order).OrderBy(e => e));
 		}
 	}
 }
