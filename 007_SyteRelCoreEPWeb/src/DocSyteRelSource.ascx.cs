@@ -43,6 +43,7 @@ namespace SyteRel.Core.EP.Web
 			Encoding charSet = Encoding.GetEncoding(charSetName);
 			StreamReader reader = new StreamReader(resp.GetResponseStream(), charSet);
 			string txt = reader.ReadToEnd();
+			reader.Close();
 
 			// Characters the settings encoding cannot represent are replaced during conversion.
 			if (charSet.WebName != SyteRelModule.Settings.Encoding.WebName)

@@ -59,9 +59,13 @@ namespace SyteRel.Web.Tests
 		public void DocumentOnThisServerIsSentAndOtherHostRefused()
 		{
 			string body;
-			Compose(Labels[2], "hiddenDocumentUrl", "/cms/news.html", out body);
-			Assert.Contains("<h1>News</h1>", body);
-			Assert.Contains("<a href=\"http://localhost/cms/start.html\">", body);
+			// more times than the connections a client keeps to one server: each fetch frees its own
+			for (int i = 0; i < 3; i++)
+			{
+				Compose(Labels[2], "hiddenDocumentUrl", "/cms/news.html", out body);
+				Assert.Contains("<h1>News</h1>", body);
+				Assert.Contains("<a href=\"http://localhost/cms/start.html\">", body);
+			}
 
 			Assert.Contains("color:Red;\">The document must be on this server", Compose(Labels[2], "hiddenDocumentUrl", "@example.com/news.html", out body));
 			Assert.Null(body);
