@@ -10,6 +10,7 @@ function syterelPreview() {
 <h2>Compose message</h2>
 <asp:Panel id="panelMessageSent" runat="server" Visible="false" style="border:1px solid #6a6;background:#efe;padding:4px"><asp:Label id="labelSuccess" runat="server" /></asp:Panel>
 <asp:Panel id="panelMessageNotSent" runat="server" Visible="false" style="border:1px solid #a66;background:#fee;padding:4px"><asp:Label id="labelFailure" runat="server" /></asp:Panel>
+<asp:ValidationSummary id="validationSummary" runat="server" EnableClientScript="false" />
 <input type="hidden" id="hiddenPreviewAddress" runat="server" />
 <ComponentArt:TabStrip id="tabStripTabs" runat="server" MultiPageId="multiPageTabs">
 <ComponentArt:TabStripTab runat="server" /><ComponentArt:TabStripTab runat="server" /><ComponentArt:TabStripTab runat="server" /><ComponentArt:TabStripTab runat="server" />
