@@ -157,5 +157,31 @@ namespace SyteRel.Web.Tests
 				Web.SetRights("Read,Administrate");
 			}
 		}
+
+		[Fact]
+		public void ComposeToStarCommunityListSendsItsSubscribedUsers()
+		{
+			Assert.NotNull(Web.Standard);
+			Site site = SiteHandler.AddSite(Web.Unique("community site"));
+			string[] emails = new[] { true, true, false }.Select(subscribed =>
+			{
+				StarCommunity.Core.Modules.Security.User user = (StarCommunity.Core.Modules.Security.User)StarCommunity.Core.StarCommunitySystem.CurrentContext.DefaultSecurity.NewUser;
+				user.GivenName = "Ann";
+				user.EMail = Web.Unique("ann").Replace(' ', '.') + "@example.com";
+				user.SetAttributeValue<bool>("SyteRelUserSubscribed", site, subscribed);
+				StarCommunity.Core.StarCommunitySystem.CurrentContext.DefaultSecurity.UpdateUser(user);
+				return user.EMail;
+			}).ToArray();
+			RecipientContainer list = SyteRelModule.GetRecipientSource("StarCommunity").GetRecipientContainers(site)[0];
+
+			string html = Web.Html(Url);
+			html = Web.Html(Web.Post(Url, html, "dropDownListSources=" + list.Source.ID, "__EVENTTARGET=dropDownListSources"));
+			html = Web.Html(Web.Post(Url, html, "dropDownListSite=" + site.ID, "__EVENTTARGET=dropDownListSite"));
+			Assert.Contains(">All users on " + site.Name + "<", html);
+			html = Web.Html(Web.Post(Url, html, "tabStripTabs=3|1111", "dropDownListRecipients=" + list.ID, "textBoxSubject=" + Web.Unique("community"), "radEditorHTML=<p>Hi</p>"));
+			XmlDocument order;
+			Assert.Contains("The message was sent to 2 recipients.", Send(html, out order, "buttonSend=Send"));
+			Assert.Equal(emails.Take(2).OrderBy(e => e), Recipients(order).OrderBy(e => e));
+		}
 	}
 }
