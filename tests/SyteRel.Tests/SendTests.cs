@@ -29,7 +29,7 @@ namespace SyteRel.Tests
 		/// <summary>
 		/// Sends through SyteRelHandler and returns the one mail the broker received.
 		/// </summary>
-		internal static string SendAndReceive(Message message, string preview = null)
+		private static string SendAndReceive(Message message, string preview = null)
 		{
 			Host.Start();
 			if (SyteRelModule.Settings.MailServer != "localhost:" + m_broker.Port)
@@ -54,7 +54,7 @@ namespace SyteRel.Tests
 			return mail.Substring(mail.IndexOf("\r\n\r\n") + 4);
 		}
 
-		internal static XmlDocument OrderMail(string mail)
+		private static XmlDocument OrderMail(string mail)
 		{
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(Body(mail))));

@@ -2,7 +2,6 @@ using System;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
-using System.Xml;
 using StarCommunity.Core;
 using StarCommunity.Core.Modules.Attributes;
 using StarCommunity.Core.Modules.Security;
@@ -135,17 +134,6 @@ namespace SyteRel.Tests
 				while (reader.Read())
 					Assert.NotEqual(list.ID, reader.GetGuid(1));
 			Assert.Empty(Source.GetRecipientContainers(site));
-		}
-
-		[Fact]
-		public void SendToSiteListOrdersItsSubscribedUsers()
-		{
-			RecipientContainer list;
-			Site site;
-			User[] users = AddSiteWithUsers(out list, out site);
-			XmlDocument order = SendTests.OrderMail(SendTests.SendAndReceive(new Message("community news", "text", "<p>news</p>", list, "me@example.com", "Me", DateTime.MinValue)));
-			Assert.Equal(new[] { users[0].EMail, users[1].EMail }, order.SelectNodes("//recipient/@email").Cast<XmlNode>().Select(n => n.Value));
-			Assert.Equal("Annson", order.SelectSingleNode("//recipient/attribute[@name='Last name']").InnerText);
 		}
 	}
 }

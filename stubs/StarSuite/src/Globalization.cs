@@ -1,9 +1,7 @@
-// Stand-in of the StarSuite host's translations: every *.xml file in the folder named by the
-// "StarSuiteTranslations" application setting (Lang in the application folder by default) holds
-// <text key="...">translation</text> elements. A key with no translation comes back as itself.
+// Stand-in of the StarSuite host's translations: every *.xml file in the application's Lang folder
+// holds <text key="...">translation</text> elements. A key with no translation comes back as itself.
 using System;
 using System.Collections;
-using System.Configuration;
 using System.IO;
 using System.Xml;
 
@@ -18,7 +16,7 @@ namespace StarSuite.Core.Globalization
 			if (m_translations == null)
 			{
 				Hashtable translations = new Hashtable();
-				string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["StarSuiteTranslations"] ?? "Lang");
+				string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Lang");
 				foreach (string file in Directory.GetFiles(folder, "*.xml"))
 				{
 					XmlDocument document = new XmlDocument();

@@ -1,7 +1,6 @@
-// Stand-in of the StarSuite host's log: entries are appended to the file named by the
-// "StarSuiteLog" application setting (StarSuite.log in the application folder by default).
+// Stand-in of the StarSuite host's log: entries are appended to StarSuite.log in the
+// application folder.
 using System;
-using System.Configuration;
 using System.IO;
 
 namespace StarSuite.Core
@@ -19,7 +18,7 @@ namespace StarSuite.Core
 
 		public static string LogFile
 		{
-			get { return ConfigurationManager.AppSettings["StarSuiteLog"] ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StarSuite.log"); }
+			get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StarSuite.log"); }
 		}
 
 		public static void WriteLogEntry(string message, LogEntryType type)
