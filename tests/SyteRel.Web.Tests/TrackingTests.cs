@@ -60,6 +60,7 @@ namespace SyteRel.Web.Tests
 			Message message = Sent("<a href=\"http://example.org/a\">A</a>", "a@example.com", "b@example.com", "c@example.com");
 			SyteRelHandler.AddOpenedMessage(message, "a@example.com");
 			SyteRelHandler.AddBounce(message, "b@example.com");
+			SyteRelHandler.AddBounce(message, "b@example.com");
 			SyteRelHandler.AddMessageLinkClick(message, "a@example.com", "http://example.org/a");
 			string url = Web.Control("SyteRelMessagePopup") + "&mid=" + message.ID;
 			string html = Web.Html(url);

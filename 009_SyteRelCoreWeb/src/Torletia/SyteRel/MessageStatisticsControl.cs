@@ -45,7 +45,7 @@ namespace SyteRel.Core.Web.Torletia.SyteRel
 				values.Add(m_message.NumUniqueBounced);
 				legend.Add(string.Format(GlobalizationHandler.GetTranslation("syterel_chartDeliveryLegendBounced"),
 					m_message.NumUniqueBounced));
-				int numUnknown = m_message.NumOfRecipients-(m_message.NumOfUniqueOpened+m_message.NumBounced);
+				int numUnknown = m_message.NumOfRecipients-(m_message.NumOfUniqueOpened+m_message.NumUniqueBounced);
 				if(numUnknown<0)
 				{
 					numUnknown = 0;
