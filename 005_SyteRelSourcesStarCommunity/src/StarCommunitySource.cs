@@ -281,7 +281,7 @@ namespace SyteRel.Sources.StarCommunity
 
                         Site site = SiteHandler.GetSite(siteId);
                         if (site == null || ((IUser)StarCommunitySystem.CurrentContext.DefaultSecurity.NewUser).GetAttribute(m_subscriptionUserAttributeName, site) == null)
-                            break;
+                            continue;
 
                         numberOfRecipients = GetRecipientCountBySite(site);
                         containerName = "All users on " + site.Name;

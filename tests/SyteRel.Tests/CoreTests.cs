@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using StarSuite.Core;
 using StarSuite.Core.Licensing;
 using SyteRel.Core;
@@ -48,6 +49,21 @@ namespace SyteRel.Tests
 			Recipient cai = list.GetRecipients()[0];
 			Assert.Equal("cai@example.com", cai.Email);
 			Assert.Equal("Lund", cai.Attributes.Cast<SyteRel.Core.Attribute>().Single().Value);
+
+			list = Host.Import(Host.Unique("xml"), System.Text.RegularExpressions.Regex.Replace(xml, "\n *", ""));
+			Assert.Equal("Lund", list.GetRecipients()[0].Attributes.Cast<SyteRel.Core.Attribute>().Single().Value);
+		}
+
+		[Fact]
+		public void ImportsAtOnceKeepTheirOwnFiles()
+		{
+			RecipientContainer[] lists = new RecipientContainer[2];
+			Thread[] threads = Enumerable.Range(0, 2).Select(i => new Thread(() => lists[i] = Host.Import(Host.Unique("at once"),
+				"email;N\n" + String.Concat(Enumerable.Range(0, 100).Select(n => "r" + n.ToString("000") + "@" + i + ".example.com;" + n + "\n"))))).ToArray();
+			Array.ForEach(threads, t => t.Start());
+			Array.ForEach(threads, t => t.Join());
+			for (int i = 0; i < 2; i++)
+				Assert.Equal(Enumerable.Range(0, 100).Select(n => "r" + n.ToString("000") + "@" + i + ".example.com"), lists[i].GetRecipients().Cast<Recipient>().Select(r => r.Email));
 		}
 
 		[Fact]

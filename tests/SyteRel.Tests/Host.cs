@@ -38,16 +38,13 @@ namespace SyteRel.Tests
 		public static RecipientContainer Import(string name, string content, ISite site = null)
 		{
 			Start();
-			lock (m_lock)
-			{
-				Stream stream = new MemoryStream(Encoding.UTF8.GetBytes(content));
-				Set("m_currentStream", stream);
-				Set("m_currentStreamReader", new StreamReader(stream));
-				Set("m_attributes", new Hashtable());
-				return content.StartsWith("<?xml")
-					? SyteRelFactory.ImportRecipientsFromXml(name, Standard, site)
-					: SyteRelFactory.ImportRecipientsFromText(name, Standard, site);
-			}
+			Stream stream = new MemoryStream(Encoding.UTF8.GetBytes(content));
+			Set("m_currentStream", stream);
+			Set("m_currentStreamReader", new StreamReader(stream));
+			Set("m_attributes", new Hashtable());
+			return content.StartsWith("<?xml")
+				? SyteRelFactory.ImportRecipientsFromXml(name, Standard, site)
+				: SyteRelFactory.ImportRecipientsFromText(name, Standard, site);
 		}
 
 		private static void Set(string field, object value)

@@ -79,7 +79,10 @@ namespace SyteRel.Tests
 		{
 			RecipientContainer list;
 			Site site;
+			// the row of a site that is gone comes first and is passed over
+			DatabaseHandler.ExecuteNonQuery("spSyteRelAddStarCommunitySiteSource", 0, "SyteRelUserSubscribed");
 			AddSiteWithUsers(out list, out site);
+			DatabaseHandler.ExecuteNonQuery("spSyteRelRemoveStarCommunitySiteSource", 0, "SyteRelUserSubscribed");
 			Assert.Equal(new object[] { "All users on " + site.Name, 2, site.ID, Source }, new object[] { list.Name, list.NumOfRecipients, list.Site.ID, list.Source });
 
 			RecipientContainer all = Source.GetRecipientContainers().Cast<RecipientContainer>().Single();

@@ -38,11 +38,15 @@ namespace SyteRel.Core.Data
 		/// <summary>
 		/// Import state shared with the parameterless delegates GetNextRecipientFromXML and
 		/// GetNextRecipientFromText. ImportRecipients sets these fields before the source starts
-		/// pulling recipients, and each import overwrites them.
+		/// pulling recipients; each thread has its own, so imports running at once keep apart.
 		/// </summary>
+		[ThreadStatic]
 		private static Hashtable m_attributes = null;
+		[ThreadStatic]
 		private static StreamReader m_currentStreamReader = null;
+		[ThreadStatic]
 		private static Stream m_currentStream = null;
+		[ThreadStatic]
 		private static XmlTextReader m_currentXmlReader = null;
 
 		private static System.Text.RegularExpressions.Regex m_recipientFromTextRegex =
@@ -63,7 +67,7 @@ namespace SyteRel.Core.Data
 			// The first line is read only to detect the format. Discarding the reader's buffer and
 			// seeking back to 0 lets the chosen importer start from the beginning, so the stream
 			// must be seekable.
-			string firstLine = m_currentStreamReader.ReadLine();
+			string firstLine = m_currentStreamReader.ReadLine() ?? "";
 			m_currentStreamReader.DiscardBufferedData();
 			stream.Seek(0, System.IO.SeekOrigin.Begin);
 
@@ -133,7 +137,7 @@ namespace SyteRel.Core.Data
 				if (isAttribute && elementName == "attribute" && xmlReader.NodeType == XmlNodeType.Element)
 				{
 					string id = xmlReader.GetAttribute("id");
-					string name2 = xmlReader.ReadElementString();
+					string name2 = xmlReader.ReadString();
 					
 					// the element content is the name of the attribute
 					m_attributes[id] = name2;
@@ -178,13 +182,13 @@ namespace SyteRel.Core.Data
 				
 				if (isRecipient && elementName == "email" && xmlReader.NodeType == XmlNodeType.Element)
 				{
-					email = xmlReader.ReadElementString();
+					email = xmlReader.ReadString();
 				}
 
 				if (insideAttributeList && elementName == "attribute" && xmlReader.NodeType == XmlNodeType.Element)
 				{
 					string id = xmlReader.GetAttribute("id");
-					string value = xmlReader.ReadElementString();
+					string value = xmlReader.ReadString();
 					// An id not declared in the attributes block looks up to null, which gives an
 					// attribute with a null name.
 					attributes.Add(new Attribute((string)m_attributes[id], value));
