@@ -35,73 +35,81 @@ namespace SyteRel.Core.EP.Web
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-            string charset = resp.ContentType;
-            // For "text/html; charset=utf-8" this captures "utf-8". Without a charset, the
-            // module's encoding is assumed. An unknown name makes GetEncoding throw, which
-            // GetMailBody catches.
-            Match m = Regex.Match(charset, @";\s*charset\s*=\s*(\S+)", RegexOptions.IgnoreCase);
-            if (m.Success && m.Groups.Count >= 1)
+            try
             {
-                charset = m.Groups[1].Value;
-            }
-            else
-            {
-                charset = SyteRelModule.Settings.Encoding.WebName;
-            }
-            Encoding enc = Encoding.GetEncoding(charset);
-
-            Stream stream = resp.GetResponseStream();
-            // The whole response is buffered so it can be decoded a second time if the meta tag
-            // names another charset.
-            MemoryStream memory = new MemoryStream();
-
-            int readbytes = 1;
-            while (readbytes > 0)
-            {
-                byte[] buffer = new byte[1024];
-                readbytes = stream.Read(buffer, 0, buffer.Length);
-                memory.Write(buffer, 0, readbytes);
-            }
-            stream.Close();
-
-            memory.Seek(0, SeekOrigin.Begin);
-            string text = new StreamReader(memory, enc).ReadToEnd();
-
-            // A charset in a meta content-type tag overrides the one from the response header. The
-            // bytes are still buffered, so they can be decoded again. The tag is removed only when
-            // it names a different charset from the one first used.
-            string pattern = "<meta\\s+(?:[^>]*\\s)?http-equiv\\s*=\\s*\"content-type\"\\s+content\\s*=\\s*\".*?;\\s*charset\\s*=\\s*(.*?)\\s*\".*?>";
-            m = Regex.Match(text, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            if (m.Success)
-            {
-                Encoding encMeta = Encoding.GetEncoding(m.Groups[1].Value);
-                if (encMeta != null && encMeta.WebName != enc.WebName)
+                string charset = resp.ContentType;
+                // For "text/html; charset=utf-8" this captures "utf-8". Without a charset, the
+                // module's encoding is assumed. An unknown name makes GetEncoding throw, which
+                // GetMailBody catches.
+                Match m = Regex.Match(charset, @";\s*charset\s*=\s*(\S+)", RegexOptions.IgnoreCase);
+                if (m.Success && m.Groups.Count >= 1)
                 {
-                    enc = encMeta;
-
-                    memory.Seek(0, SeekOrigin.Begin);
-                    text = new StreamReader(memory, enc).ReadToEnd();
-                    text = Regex.Replace(text, pattern, "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    charset = m.Groups[1].Value;
                 }
-            }
-            memory.Close();
+                else
+                {
+                    charset = SyteRelModule.Settings.Encoding.WebName;
+                }
+                Encoding enc = Encoding.GetEncoding(charset);
 
-            // Converts the text to the mailer's encoding. Characters the target cannot hold are
-            // replaced by that encoding's fallback.
-            if (enc.WebName != SyteRelModule.Settings.Encoding.WebName)
+                Stream stream = resp.GetResponseStream();
+                // The whole response is buffered so it can be decoded a second time if the meta tag
+                // names another charset.
+                MemoryStream memory = new MemoryStream();
+
+                int readbytes = 1;
+                while (readbytes > 0)
+                {
+                    byte[] buffer = new byte[1024];
+                    readbytes = stream.Read(buffer, 0, buffer.Length);
+                    memory.Write(buffer, 0, readbytes);
+                }
+                stream.Close();
+
+                memory.Seek(0, SeekOrigin.Begin);
+                string text = new StreamReader(memory, enc).ReadToEnd();
+
+                // A charset in a meta content-type tag overrides the one from the response header. The
+                // bytes are still buffered, so they can be decoded again. The tag is removed only when
+                // it names a different charset from the one first used.
+                string pattern = "<meta\\s+(?:[^>]*\\s)?http-equiv\\s*=\\s*\"content-type\"\\s+content\\s*=\\s*\".*?;\\s*charset\\s*=\\s*(.*?)\\s*\".*?>";
+                m = Regex.Match(text, pattern, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                if (m.Success)
+                {
+                    Encoding encMeta = Encoding.GetEncoding(m.Groups[1].Value);
+                    if (encMeta != null && encMeta.WebName != enc.WebName)
+                    {
+                        enc = encMeta;
+
+                        memory.Seek(0, SeekOrigin.Begin);
+                        text = new StreamReader(memory, enc).ReadToEnd();
+                        text = Regex.Replace(text, pattern, "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    }
+                }
+                memory.Close();
+
+                // Converts the text to the mailer's encoding. Characters the target cannot hold are
+                // replaced by that encoding's fallback.
+                if (enc.WebName != SyteRelModule.Settings.Encoding.WebName)
+                {
+                    byte[] inbytes = enc.GetBytes(text);
+                    byte[] outbytes = Encoding.Convert(enc, SyteRelModule.Settings.Encoding, inbytes);
+                    text = SyteRelModule.Settings.Encoding.GetString(outbytes);
+                }
+
+                // CRLF is collapsed first so it isn't doubled, then lone CR, then every LF becomes
+                // CRLF. For example, "a\r\nb\rc\n" becomes "a\r\nb\r\nc\r\n".
+                text = Regex.Replace(text, @"\r\n", "\n");
+                text = Regex.Replace(text, @"\r", "\n");
+                text = Regex.Replace(text, @"\n", "\r\n");
+
+                return text;
+            }
+            finally
             {
-                byte[] inbytes = enc.GetBytes(text);
-                byte[] outbytes = Encoding.Convert(enc, SyteRelModule.Settings.Encoding, inbytes);
-                text = SyteRelModule.Settings.Encoding.GetString(outbytes);
+                // the connection goes back to the pool also when reading fails
+                resp.Close();
             }
-
-            // CRLF is collapsed first so it isn't doubled, then lone CR, then every LF becomes
-            // CRLF. For example, "a\r\nb\rc\n" becomes "a\r\nb\r\nc\r\n".
-            text = Regex.Replace(text, @"\r\n", "\n");
-            text = Regex.Replace(text, @"\r", "\n");
-            text = Regex.Replace(text, @"\n", "\r\n");
-
-            return text;
         }
 
         private string MakeUrlsAbsolute(string text)
@@ -143,6 +151,9 @@ namespace SyteRel.Core.EP.Web
         {
             // Anything with a scheme, such as "http:" or "mailto:", is left unchanged.
             if (new Regex("^\\w+:").IsMatch(url)) return url;
+
+            // A protocol-relative URL such as "//host/a.gif" only takes the page's scheme.
+            if (url.StartsWith("//")) return new Uri(m_url).Scheme + ":" + url;
             
             // Root-relative URLs are joined to the server part, other URLs to the page's folder.
             if (url.StartsWith("/"))

@@ -30,36 +30,43 @@ namespace SyteRel.Core.EP.Web
 		{
 			HttpWebRequest  req  = (HttpWebRequest)WebRequest.Create(url);
 			HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-
-			string  charSetName = resp.ContentType;
-			// The charset comes from the Content-Type header, e.g. "text/html; charset=utf-8", and
-			// falls back to the settings encoding.
-			Match match = Regex.Match(charSetName, @";\s*charset=(\S+)", RegexOptions.IgnoreCase);
-			if (match.Success && match.Groups.Count >= 1)
-				charSetName = match.Groups[1].Value;
-			else
-				charSetName = SyteRelModule.Settings.Encoding.WebName;
-
-			Encoding charSet = Encoding.GetEncoding(charSetName);
-			StreamReader reader = new StreamReader(resp.GetResponseStream(), charSet);
-			string txt = reader.ReadToEnd();
-			reader.Close();
-
-			// Characters the settings encoding cannot represent are replaced during conversion.
-			if (charSet.WebName != SyteRelModule.Settings.Encoding.WebName)
+			try
 			{
-				byte[] bytes = charSet.GetBytes(txt);
-				byte[] newBytes = Encoding.Convert(charSet, SyteRelModule.Settings.Encoding, bytes);
-				txt = SyteRelModule.Settings.Encoding.GetString(newBytes);
+				string  charSetName = resp.ContentType;
+				// The charset comes from the Content-Type header, e.g. "text/html; charset=utf-8", and
+				// falls back to the settings encoding.
+				Match match = Regex.Match(charSetName, @";\s*charset=(\S+)", RegexOptions.IgnoreCase);
+				if (match.Success && match.Groups.Count >= 1)
+					charSetName = match.Groups[1].Value;
+				else
+					charSetName = SyteRelModule.Settings.Encoding.WebName;
+
+				Encoding charSet = Encoding.GetEncoding(charSetName);
+				StreamReader reader = new StreamReader(resp.GetResponseStream(), charSet);
+				string txt = reader.ReadToEnd();
+				reader.Close();
+
+				// Characters the settings encoding cannot represent are replaced during conversion.
+				if (charSet.WebName != SyteRelModule.Settings.Encoding.WebName)
+				{
+					byte[] bytes = charSet.GetBytes(txt);
+					byte[] newBytes = Encoding.Convert(charSet, SyteRelModule.Settings.Encoding, bytes);
+					txt = SyteRelModule.Settings.Encoding.GetString(newBytes);
+				}
+
+				// Order matters: CRLF becomes LF before lone CRs are handled, so "a\r\nb" ends as
+				// "a\r\nb", not "a\r\n\r\nb".
+				txt = Regex.Replace(txt, "\\r\\n", "\n");
+				txt = Regex.Replace(txt, "\\r", "\n");
+				txt = Regex.Replace(txt, "\\n", "\r\n");
+
+				return txt;
 			}
-
-			// Order matters: CRLF becomes LF before lone CRs are handled, so "a\r\nb" ends as
-			// "a\r\nb", not "a\r\n\r\nb".
-			txt = Regex.Replace(txt, "\\r\\n", "\n");
-			txt = Regex.Replace(txt, "\\r", "\n");
-			txt = Regex.Replace(txt, "\\n", "\r\n");
-
-			return txt;
+			finally
+			{
+				// the connection goes back to the pool also when reading fails
+				resp.Close();
+			}
 		}
 
 		private string MakeUrlsAbsolute(string text)
@@ -97,6 +104,10 @@ namespace SyteRel.Core.EP.Web
 			Regex absUrlRegex = new Regex(@"^\w+:");
 			if (absUrlRegex.IsMatch(url))
 				return url;
+
+			// a protocol-relative URL such as //host/a.gif only takes the page's scheme
+			if (url.StartsWith("//"))
+				return new Uri(m_url).Scheme + ":" + url;
 
 			if (url.StartsWith("/"))
 				return GetServerPath(FixInputUrl(m_url)) + url;

@@ -312,81 +312,88 @@ namespace SyteRel.Core.Web
     {
       HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(url);
       HttpWebResponse httpResponse = (HttpWebResponse)webRequest.GetResponse();
-
-      // Get the encoding
-      string encodingName = httpResponse.ContentType;
-      Match m = Regex.Match(encodingName, @";\s*charset\s*=\s*(\S+)",RegexOptions.IgnoreCase);
-      if(m.Success && m.Groups.Count>=1)
+      try
       {
-        encodingName = m.Groups[1].Value;
-      }
-      else
-      {
-        encodingName = SyteRelModule.Settings.Encoding.WebName;
-      }
-      
-      Encoding sourceEncoding = System.Text.Encoding.GetEncoding(encodingName);
-
-      Stream webResponse = httpResponse.GetResponseStream();
-      MemoryStream memStream = new MemoryStream();
-
-      int Length = 1;
-      byte[] buffer;
-
-      while(Length>0)
-      {
-        buffer = new byte[1024];
-        Length = webResponse.Read(buffer, 0, buffer.Length);
-        memStream.Write(buffer, 0, Length);
-      }
-
-      webResponse.Close();
-      memStream.Seek(0, SeekOrigin.Begin);
-
-      string text = new StreamReader(memStream, sourceEncoding).ReadToEnd();
-
-      // check for meta encoding tag
-      string metaEncodingPattern = @"<meta\s+(?:[^>]*\s)?http-equiv\s*=\s*""content-type""\s+content\s*=\s*"".*?;\s*charset\s*=\s*(.*?)\s*"".*?>";
-      Match m2 = Regex.Match(text, metaEncodingPattern, RegexOptions.Singleline|RegexOptions.IgnoreCase);
-      if(m2.Success)
-      {
-        Encoding newEncoding = Encoding.GetEncoding(m2.Groups[1].Value);
-        if(newEncoding!=null)
+        // Get the encoding
+        string encodingName = httpResponse.ContentType;
+        Match m = Regex.Match(encodingName, @";\s*charset\s*=\s*(\S+)",RegexOptions.IgnoreCase);
+        if(m.Success && m.Groups.Count>=1)
         {
-          if(newEncoding.WebName!=sourceEncoding.WebName)
+          encodingName = m.Groups[1].Value;
+        }
+        else
+        {
+          encodingName = SyteRelModule.Settings.Encoding.WebName;
+        }
+      
+        Encoding sourceEncoding = System.Text.Encoding.GetEncoding(encodingName);
+
+        Stream webResponse = httpResponse.GetResponseStream();
+        MemoryStream memStream = new MemoryStream();
+
+        int Length = 1;
+        byte[] buffer;
+
+        while(Length>0)
+        {
+          buffer = new byte[1024];
+          Length = webResponse.Read(buffer, 0, buffer.Length);
+          memStream.Write(buffer, 0, Length);
+        }
+
+        webResponse.Close();
+        memStream.Seek(0, SeekOrigin.Begin);
+
+        string text = new StreamReader(memStream, sourceEncoding).ReadToEnd();
+
+        // check for meta encoding tag
+        string metaEncodingPattern = @"<meta\s+(?:[^>]*\s)?http-equiv\s*=\s*""content-type""\s+content\s*=\s*"".*?;\s*charset\s*=\s*(.*?)\s*"".*?>";
+        Match m2 = Regex.Match(text, metaEncodingPattern, RegexOptions.Singleline|RegexOptions.IgnoreCase);
+        if(m2.Success)
+        {
+          Encoding newEncoding = Encoding.GetEncoding(m2.Groups[1].Value);
+          if(newEncoding!=null)
           {
-            // We have found a different & valid encoding!
+            if(newEncoding.WebName!=sourceEncoding.WebName)
+            {
+              // We have found a different & valid encoding!
 
-            // change sourceEncoding
-            sourceEncoding = newEncoding;
+              // change sourceEncoding
+              sourceEncoding = newEncoding;
 
-            // get text again
-            memStream.Seek(0, SeekOrigin.Begin);
-            text = new StreamReader(memStream, sourceEncoding).ReadToEnd();
-            // remove meta encoding from text
-            text = Regex.Replace(text, metaEncodingPattern, "", RegexOptions.Singleline|RegexOptions.IgnoreCase);
+              // get text again
+              memStream.Seek(0, SeekOrigin.Begin);
+              text = new StreamReader(memStream, sourceEncoding).ReadToEnd();
+              // remove meta encoding from text
+              text = Regex.Replace(text, metaEncodingPattern, "", RegexOptions.Singleline|RegexOptions.IgnoreCase);
+            }
           }
         }
-      }
 
 
-      memStream.Close();
+        memStream.Close();
 
-      // Convert the text from the webpage encoding to torletia default encoding if default encoding != page encoding
+        // Convert the text from the webpage encoding to torletia default encoding if default encoding != page encoding
 
-      if(sourceEncoding.WebName!=SyteRelModule.Settings.Encoding.WebName)
-      {
-        byte[] sourceBytes = sourceEncoding.GetBytes(text);
-        byte[] destBytes = System.Text.Encoding.Convert(sourceEncoding, SyteRelModule.Settings.Encoding, sourceBytes);
-        text = SyteRelModule.Settings.Encoding.GetString(destBytes);
-      }
+        if(sourceEncoding.WebName!=SyteRelModule.Settings.Encoding.WebName)
+        {
+          byte[] sourceBytes = sourceEncoding.GetBytes(text);
+          byte[] destBytes = System.Text.Encoding.Convert(sourceEncoding, SyteRelModule.Settings.Encoding, sourceBytes);
+          text = SyteRelModule.Settings.Encoding.GetString(destBytes);
+        }
       
-      // Convert newlines
-      text = Regex.Replace(text, @"\r\n", "\n");
-      text = Regex.Replace(text, @"\r", "\n");
-      text = Regex.Replace(text, @"\n", "\r\n");
+        // Convert newlines
+        text = Regex.Replace(text, @"\r\n", "\n");
+        text = Regex.Replace(text, @"\r", "\n");
+        text = Regex.Replace(text, @"\n", "\r\n");
 
-      return text;
+        return text;
+      }
+      finally
+      {
+        // the connection goes back to the pool also when reading fails
+        httpResponse.Close();
+      }
     }
 
     
@@ -490,6 +497,12 @@ namespace SyteRel.Core.Web
       if(rx.IsMatch(url))
       {
         return url;
+      }
+
+      if(url.StartsWith("//"))
+      {
+        // Protocol-relative URL: only the page's scheme is missing
+        return new Uri(m_url).Scheme + ":" + url;
       }
 
       if(url.StartsWith("/"))

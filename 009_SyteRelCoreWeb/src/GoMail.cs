@@ -18,6 +18,7 @@ namespace SyteRel.Core.Web
 		{
 			int intMessageId = 0;
 			string strUrl = null;
+			Message rMessage = null;
 
 			string strIdentifier = null;
 			bool bLinkStat = true;
@@ -34,7 +35,7 @@ namespace SyteRel.Core.Web
 				if( (intMessageId!=0) && (strIdentifier != null) && (strUrl != null) )
 				{
 					// register click
-					Message rMessage = SyteRelHandler.GetMessage(intMessageId);
+					rMessage = SyteRelHandler.GetMessage(intMessageId);
 
 					if(bLinkStat) // link in message opened
 					{
@@ -52,7 +53,10 @@ namespace SyteRel.Core.Web
 			}
 			finally
 			{
-				if(strUrl != null)
+				// redirect only within this site or to an address that the message itself holds
+				Uri target;
+				if(strUrl != null && Uri.TryCreate(Request.Url, strUrl, out target) && (target.Authority == Request.Url.Authority
+					|| (rMessage != null && Server.HtmlDecode(rMessage.BodyHtml + rMessage.BodyText).Contains(strUrl))))
 				{
 					// redirect to url
 					Response.Redirect(strUrl);

@@ -21,6 +21,14 @@ namespace SyteRel.Core.Web
 		protected System.Web.UI.WebControls.RequiredFieldValidator Requiredfieldvalidator1;
 
 		private System.Guid m_recipientContainerRemoveId;
+		private IRecipientSource m_recipientSourceRemove;
+
+		// The import thread runs on after the request, so it takes the file's content and the
+		// choices made on the page when the import starts.
+		private string m_importName;
+		private System.IO.Stream m_importStream;
+		private IRecipientSource m_importSource;
+		private Site m_importSite;
 
 		protected System.Web.UI.WebControls.Panel panelRecipients;
 		protected System.Web.UI.WebControls.DropDownList dropDownListSource;
@@ -39,10 +47,10 @@ namespace SyteRel.Core.Web
 
 		protected void Page_Load(object sender, EventArgs e)
 		{
+			CheckAccess();
+
 			if(!IsPostBack)
 			{
-				CheckAccess();
-
 				dropDownListSource.DataTextField = "Name";
 				dropDownListSource.DataValueField = "ID";
 				dropDownListSource.DataSource = SyteRelModule.Sources;
@@ -101,7 +109,7 @@ namespace SyteRel.Core.Web
 			}
 			Site site = SiteHandler.GetSite(Convert.ToInt32(dropDownListSite.SelectedValue));
 
-			repeaterRecipientContainers.DataSource = source.GetRecipientContainers(site);
+			repeaterRecipientContainers.DataSource = (source!=null) ? source.GetRecipientContainers(site) : null;
 			repeaterRecipientContainers.DataBind();
 		}
 
@@ -133,6 +141,11 @@ namespace SyteRel.Core.Web
 
 			if(file.ContentLength>0)
 			{
+				m_importName = textBoxImportName.Text;
+				m_importStream = new System.IO.MemoryStream(new System.IO.BinaryReader(file.InputStream).ReadBytes(file.ContentLength));
+				m_importSource = SyteRelModule.GetRecipientSource(new Guid(dropDownListSource.SelectedValue));
+				m_importSite = SiteHandler.GetSite(Convert.ToInt32(dropDownListSite.SelectedValue));
+
 				Thread t = new Thread(new ThreadStart(ImportRecipients));
 				t.IsBackground = true;
 				t.Start();
@@ -144,11 +157,7 @@ namespace SyteRel.Core.Web
 
 		private void ImportRecipients()
 		{
-			HttpPostedFile file = fileImport.PostedFile;
-			IRecipientSource source = SyteRelModule.GetRecipientSource(new Guid(dropDownListSource.SelectedValue));
-			Site site = SiteHandler.GetSite(Convert.ToInt32(dropDownListSite.SelectedValue));
-
-			SyteRelHandler.ImportRecipients(textBoxImportName.Text, file.InputStream, source, site);
+			SyteRelHandler.ImportRecipients(m_importName, m_importStream, m_importSource, m_importSite);
 		}
 
 		protected void DropDownListSource_SelectedIndexChanged(object sender, EventArgs e)
@@ -196,6 +205,7 @@ namespace SyteRel.Core.Web
 		protected void ButtonRemove_Command(object sender, CommandEventArgs e)
 		{
 			m_recipientContainerRemoveId = new Guid((string)e.CommandArgument);
+			m_recipientSourceRemove = SyteRelModule.GetRecipientSource(new Guid(dropDownListSource.SelectedValue));
 
 			Thread t = new Thread(new ThreadStart(RemoveRecipients));
 			t.IsBackground = true;
@@ -207,8 +217,15 @@ namespace SyteRel.Core.Web
 
 		private void RemoveRecipients()
 		{
-			IRecipientSource source = SyteRelModule.GetRecipientSource(new Guid(dropDownListSource.SelectedValue));
-			source.RemoveRecipientContainer(m_recipientContainerRemoveId);
+			// An exception left on this thread would end the worker process.
+			try
+			{
+				m_recipientSourceRemove.RemoveRecipientContainer(m_recipientContainerRemoveId);
+			}
+			catch(Exception exc)
+			{
+				LogHandler.WriteLogEntry(exc.Message, LogEntryType.Error);
+			}
 		}
 
 		private void RepeaterRecipientContainers_ItemDataBound(object sender, RepeaterItemEventArgs e)

@@ -39,11 +39,11 @@ namespace SyteRel.Core.Web
 
 		protected void Page_Load(object sender, System.EventArgs e)
 		{
+			// Make sure the current user has read rights to SyteRel
+			CheckAccess();
+
 			if (!IsPostBack)
 			{
-				// Make sure the current user has read rights to SyteRel
-				CheckAccess();
-
 				FillDropDowns();
 
 				buttonSearch.Text = GlobalizationHandler.GetTranslation("syterel_buttonSearch"); 
@@ -118,6 +118,8 @@ namespace SyteRel.Core.Web
 			buttonSearch.Click += new EventHandler(buttonSearch_Click);
 			dropDownListSentMonthEnd.SelectedIndexChanged +=new EventHandler(dropDownListSentMonthEnd_SelectedIndexChanged);
 			dropDownListSentMonthStart.SelectedIndexChanged +=new EventHandler(dropDownListSentMonthStart_SelectedIndexChanged);
+			dropDownListSentYearEnd.SelectedIndexChanged +=new EventHandler(dropDownListSentMonthEnd_SelectedIndexChanged);
+			dropDownListSentYearStart.SelectedIndexChanged +=new EventHandler(dropDownListSentMonthStart_SelectedIndexChanged);
 		}
 
 		#region Web events

@@ -74,7 +74,7 @@ namespace SyteRel.Web.Tests
 			string folder = Path.Combine(Web.Root, "site", "syterel-test");
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, "page.html"), "<html><head><link rel=\"stylesheet\" href=\"s.css\"><script src=\"s.js\"></script></head>"
-				+ "<body onload=\"go()\"><a href=\"a.html\" onclick=\"x()\">A</a><img src=\"/img/b.gif\"><iframe src=\"f.html\"></iframe>"
+				+ "<body onload=\"go()\"><a href=\"a.html\" onclick=\"x()\">A</a><img src=\"/img/b.gif\"><img src=\"//cdn.example/c.gif\"><iframe src=\"f.html\"></iframe>"
 				+ "<object data=\"o.swf\"></object><embed src=\"e.swf\"><applet code=\"A.class\"></applet><form action=\"p\"><input name=\"q\"></form></body></html>");
 			RecipientContainer list = Web.List(Web.Unique("url"), null, "a@example.com");
 			string html = Advanced(list, Web.Unique("url"), "tabStripHtmlBody=1|11", "textBoxHtmlUrl=http://localhost/syterel-test/page.html");
@@ -82,7 +82,7 @@ namespace SyteRel.Web.Tests
 			Send(html, out order, "buttonSend=Send");
 			string body = Text(order, "bodyHtml");
 			foreach (string url in new[] { "href=\"http://localhost/syterel-test/s.css\"", "href=\"http://localhost/syterel-test/a.html\"",
-				"src=\"http://localhost/img/b.gif\"", "src=\"http://localhost/syterel-test/f.html\"" })
+				"src=\"http://localhost/img/b.gif\"", "src=\"http://cdn.example/c.gif\"", "src=\"http://localhost/syterel-test/f.html\"" })
 				Assert.Contains(url, body);
 			Assert.DoesNotMatch("<script|onload|onclick|<object|<embed|<applet|<form", body);
 

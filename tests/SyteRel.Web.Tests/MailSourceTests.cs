@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Xunit;
@@ -37,6 +38,7 @@ namespace SyteRel.Web.Tests
 			Assert.Contains("<h1>Start</h1>", body);
 			Assert.Contains("<a href=\"http://localhost/cms/news.html\">news</a>", body);
 			Assert.Contains("<a href=\"http://localhost/cms/start.html\">home</a>", body);
+			Assert.Contains("<img src=\"http://cdn.example/start.gif\">", body);
 
 			Assert.Contains("color:Red;\">There is no CMS page with this id", Compose(Labels[0], "hiddenPageUrl", "999", out body));
 			Assert.Null(body);
@@ -50,9 +52,25 @@ namespace SyteRel.Web.Tests
 			Compose(Labels[1], "hiddenPageUrl", Regex.Match(tree, "<a href=\"([^\"]*)\">News</a>").Groups[1].Value, out body);
 			Assert.Contains("<h1>News</h1>", body);
 			Assert.Contains("<a href=\"http://localhost/cms/start.html\">", body);
+			Assert.Contains("<img src=\"http://cdn.example/news.gif\">", body);
 
 			Assert.Contains("color:Red;\">The page must be on this server", Compose(Labels[1], "hiddenPageUrl", "@example.com/news.html", out body));
 			Assert.Null(body);
+
+			// nor on another port of this server
+			HttpListener other = new HttpListener();
+			other.Prefixes.Add("http://localhost:8123/");
+			other.Start();
+			other.BeginGetContext(r => other.EndGetContext(r).Response.Close(new byte[] { 65 }, false), null);
+			try
+			{
+				Assert.Contains("color:Red;\">The page must be on this server", Compose(Labels[1], "hiddenPageUrl", ":8123/news.html", out body));
+				Assert.Null(body);
+			}
+			finally
+			{
+				other.Close();
+			}
 		}
 
 		[Fact]
@@ -65,6 +83,7 @@ namespace SyteRel.Web.Tests
 				Compose(Labels[2], "hiddenDocumentUrl", "/cms/news.html", out body);
 				Assert.Contains("<h1>News</h1>", body);
 				Assert.Contains("<a href=\"http://localhost/cms/start.html\">", body);
+				Assert.Contains("<img src=\"http://cdn.example/news.gif\">", body);
 			}
 
 			Assert.Contains("color:Red;\">The document must be on this server", Compose(Labels[2], "hiddenDocumentUrl", "@example.com/news.html", out body));

@@ -71,7 +71,9 @@ namespace SyteRel.Web.Tests
 		[Fact]
 		public void RightsGateThePages()
 		{
-			Message message = Web.Sent(Web.Unique("rights"), Web.List(Web.Unique("rights"), null, "r@example.com"));
+			RecipientContainer list = Web.List(Web.Unique("rights"), null, "r@example.com");
+			Message message = Web.Sent(Web.Unique("rights"), list);
+			string manage = Web.Html(Web.Control("ManageRecipientsControl")), sent = Web.Html(Web.Control("SentMailControl"));
 			try
 			{
 				Web.SetRights("Read");
@@ -83,6 +85,9 @@ namespace SyteRel.Web.Tests
 				foreach (string url in new[] { Web.Control("ManageRecipientsControl"), Web.Control("SentMailControl"),
 					Web.Control("SyteRelMessagePopup") + "&mid=" + message.ID, "Torletia/SyteRel/LinkStatistics.aspx?mid=" + message.ID })
 					Assert.Equal(HttpStatusCode.Forbidden, Web.Get(url).StatusCode);
+				// nor do postbacks of the pages got before
+				Assert.Equal(HttpStatusCode.Forbidden, Web.Post(Web.Control("ManageRecipientsControl"), manage, Web.RowButton(manage, list.Name, "buttonDownload") + "=Download").StatusCode);
+				Assert.Equal(HttpStatusCode.Forbidden, Web.Post(Web.Control("SentMailControl"), sent, "buttonSearch=Search").StatusCode);
 			}
 			finally
 			{

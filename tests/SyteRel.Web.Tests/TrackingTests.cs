@@ -32,7 +32,9 @@ namespace SyteRel.Web.Tests
 			Assert.Equal(new[] { "o@example.com\thttp://example.org/a" },
 				SyteRelHandler.GetMessageClickedAddresses(message).Cast<MessageLinkClick>().Select(c => c.Email + "\t" + c.Url));
 
-			Assert.Contains("Error:", Web.Logged(() => Redirects("mid=999999999&id=o@example.com&op=true", "http://example.org/b")));
+			Assert.Contains("Error:", Web.Logged(() => Redirects("mid=999999999&id=o@example.com&op=true", "http://localhost/b")));
+			// an address that is neither on this site nor in the message is not followed
+			Assert.Equal(HttpStatusCode.OK, Web.Get("GoMail.aspx?mid=" + message.ID + "&id=o@example.com&op=true&url=http%3A%2F%2Fexample.net%2F").StatusCode);
 		}
 
 		[Fact]

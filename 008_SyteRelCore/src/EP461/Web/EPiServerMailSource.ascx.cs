@@ -43,67 +43,74 @@ namespace SyteRel.Core.EP461.Web
             //テキストの取得
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
             HttpWebResponse httpResponse = (HttpWebResponse)webRequest.GetResponse();
-
-            // The charset parameter of Content-Type wins; without one, the mail encoding's own
-            // name is assumed.
-            string charSet = httpResponse.ContentType;
-            //HTTPのContent-TypeからcharSetを取得
-            Match match = Regex.Match(charSet, @";\s*charset\s*=\s*(\S+)", RegexOptions.IgnoreCase);
-            if (match.Success && match.Groups.Count >= 1)
-                charSet = match.Groups[1].Value;
-            else
-                charSet = SyteRel.Core.SyteRelModule.Settings.Encoding.WebName;
-            Encoding encoding = Encoding.GetEncoding(charSet);
-            Stream st = httpResponse.GetResponseStream();
-            // The body is buffered in memory so it can be decoded a second time if the page's meta
-            // tag names another charset.
-            MemoryStream ms = new MemoryStream();
-            int len = 1;
-            while (len > 0)
+            try
             {
-                byte[] buf = new byte[1024];
-                len = st.Read(buf, 0, buf.Length);
-                ms.Write(buf, 0, len);
-            }
-            st.Close();
-            ms.Seek(0, SeekOrigin.Begin);
-
-            string text = new StreamReader(ms, encoding).ReadToEnd();
-            string regexString =
-                "<meta\\s+(?:[^>]*\\s)?http-equiv\\s*=\\s*\"content-type\"\\s+"
-                + "content\\s*=\\s*\".*?;\\s*charset\\s*=\\s*(.*?)\\s*\".*?>";
-            //HTML内のMETAからcharSetを取得
-            match = Regex.Match(text, regexString, RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            // A charset in a meta content-type tag overrides the header. The tag is removed only
-            // when it named a different encoding, so the body no longer declares one it is not in.
-            if (match.Success)
-            {
-                Encoding encoding2 = Encoding.GetEncoding(match.Groups[1].Value);
-                if (encoding2 != null && encoding2.WebName != encoding.WebName)
+                // The charset parameter of Content-Type wins; without one, the mail encoding's own
+                // name is assumed.
+                string charSet = httpResponse.ContentType;
+                //HTTPのContent-TypeからcharSetを取得
+                Match match = Regex.Match(charSet, @";\s*charset\s*=\s*(\S+)", RegexOptions.IgnoreCase);
+                if (match.Success && match.Groups.Count >= 1)
+                    charSet = match.Groups[1].Value;
+                else
+                    charSet = SyteRel.Core.SyteRelModule.Settings.Encoding.WebName;
+                Encoding encoding = Encoding.GetEncoding(charSet);
+                Stream st = httpResponse.GetResponseStream();
+                // The body is buffered in memory so it can be decoded a second time if the page's meta
+                // tag names another charset.
+                MemoryStream ms = new MemoryStream();
+                int len = 1;
+                while (len > 0)
                 {
-                    // improper encoding
-                    encoding = encoding2;
-                    ms.Seek(0, SeekOrigin.Begin);
-                    text = new StreamReader(ms, encoding).ReadToEnd();
-                    text = Regex.Replace(text, regexString, "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    byte[] buf = new byte[1024];
+                    len = st.Read(buf, 0, buf.Length);
+                    ms.Write(buf, 0, len);
                 }
-            }
-            ms.Close();
+                st.Close();
+                ms.Seek(0, SeekOrigin.Begin);
 
-            // Text is converted only when the page encoding differs from the mail encoding.
-            if (encoding.WebName != SyteRel.Core.SyteRelModule.Settings.Encoding.WebName)
+                string text = new StreamReader(ms, encoding).ReadToEnd();
+                string regexString =
+                    "<meta\\s+(?:[^>]*\\s)?http-equiv\\s*=\\s*\"content-type\"\\s+"
+                    + "content\\s*=\\s*\".*?;\\s*charset\\s*=\\s*(.*?)\\s*\".*?>";
+                //HTML内のMETAからcharSetを取得
+                match = Regex.Match(text, regexString, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                // A charset in a meta content-type tag overrides the header. The tag is removed only
+                // when it named a different encoding, so the body no longer declares one it is not in.
+                if (match.Success)
+                {
+                    Encoding encoding2 = Encoding.GetEncoding(match.Groups[1].Value);
+                    if (encoding2 != null && encoding2.WebName != encoding.WebName)
+                    {
+                        // improper encoding
+                        encoding = encoding2;
+                        ms.Seek(0, SeekOrigin.Begin);
+                        text = new StreamReader(ms, encoding).ReadToEnd();
+                        text = Regex.Replace(text, regexString, "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                    }
+                }
+                ms.Close();
+
+                // Text is converted only when the page encoding differs from the mail encoding.
+                if (encoding.WebName != SyteRel.Core.SyteRelModule.Settings.Encoding.WebName)
+                {
+                    byte[] bytes = encoding.GetBytes(text);
+                    byte[] outBytes = Encoding.Convert(encoding, SyteRel.Core.SyteRelModule.Settings.Encoding, bytes);
+                    text = SyteRel.Core.SyteRelModule.Settings.Encoding.GetString(outBytes);
+                }
+
+                //テキストを調節する
+                text = Regex.Replace(text, "\\r\\n", "\n");
+                text = Regex.Replace(text, "\\r", "\n");
+                text = Regex.Replace(text, "\\n", "\r\n");
+
+                return text;
+            }
+            finally
             {
-                byte[] bytes = encoding.GetBytes(text);
-                byte[] outBytes = Encoding.Convert(encoding, SyteRel.Core.SyteRelModule.Settings.Encoding, bytes);
-                text = SyteRel.Core.SyteRelModule.Settings.Encoding.GetString(outBytes);
+                // the connection goes back to the pool also when reading fails
+                httpResponse.Close();
             }
-
-            //テキストを調節する
-            text = Regex.Replace(text, "\\r\\n", "\n");
-            text = Regex.Replace(text, "\\r", "\n");
-            text = Regex.Replace(text, "\\n", "\r\n");
-
-            return text;
         }
 
         /// <summary>
@@ -144,6 +151,10 @@ namespace SyteRel.Core.EP461.Web
             Regex regex = new Regex(@"^\w+:");
             if (regex.IsMatch(url))
                 return url;
+
+            //a protocol-relative URL like '//host/bar.html' only takes the page's scheme
+            if (url.StartsWith("//"))
+                return new Uri(m_url).Scheme + ":" + url;
 
             //if it is a server-data like '/foo/bar.html', return from the server URL
             if (url.StartsWith("/"))
@@ -217,8 +228,8 @@ namespace SyteRel.Core.EP461.Web
                 string url = "http://" + serverName + this.hiddenPageUrl.Value;
                 Uri pageUri = new Uri(url);
                 // The hidden field is appended after the server name, so a value that moves the
-                // host elsewhere is refused here.
-                if (!string.Equals(pageUri.Host, serverName, StringComparison.OrdinalIgnoreCase))
+                // host or port elsewhere is refused here.
+                if (!string.Equals(pageUri.Authority, serverName, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("The page URL does not refer to this server.");
                 text = GetHttpText(url);
                 // Set before MakeUrlsAbsolute, which reads it through GetAbsoluteUrl.

@@ -8,10 +8,10 @@
 <tr><td>List</td><td><asp:DropDownList id="dropDownListRecipientContainer" runat="server" AutoPostBack="true" />
 <asp:RequiredFieldValidator id="validatorRecipientContainer" runat="server" ControlToValidate="dropDownListRecipientContainer" Text="*" /></td></tr>
 <tr><td>Subject</td><td><asp:TextBox id="textBoxSubject" runat="server" /></td></tr>
-<tr><td>Sent from</td><td><asp:DropDownList id="dropDownListSentYearStart" runat="server" />
+<tr><td>Sent from</td><td><asp:DropDownList id="dropDownListSentYearStart" runat="server" AutoPostBack="true" />
 <asp:DropDownList id="dropDownListSentMonthStart" runat="server" AutoPostBack="true" />
 <asp:DropDownList id="dropDownListSentDayStart" runat="server" /></td></tr>
-<tr><td>Sent to</td><td><asp:DropDownList id="dropDownListSentYearEnd" runat="server" />
+<tr><td>Sent to</td><td><asp:DropDownList id="dropDownListSentYearEnd" runat="server" AutoPostBack="true" />
 <asp:DropDownList id="dropDownListSentMonthEnd" runat="server" AutoPostBack="true" />
 <asp:DropDownList id="dropDownListSentDayEnd" runat="server" /></td></tr>
 <tr><td></td><td><asp:Button id="buttonSearch" runat="server" /></td></tr>

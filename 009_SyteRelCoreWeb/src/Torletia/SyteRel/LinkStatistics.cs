@@ -37,6 +37,10 @@ namespace SyteRel.Core.Web.Torletia.SyteRel
 			{
 				
 				m_message = SyteRelHandler.GetMessage(Convert.ToInt32(messageId));
+				if(m_message==null)
+				{
+					return;
+				}
 				
 				// hashtable with MessageLink.Url as key, NumOfClicks as value
 				Hashtable linkClicks = new Hashtable();

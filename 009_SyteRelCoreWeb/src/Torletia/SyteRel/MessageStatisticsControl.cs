@@ -35,7 +35,10 @@ namespace SyteRel.Core.Web.Torletia.SyteRel
 			if(messageId!=null && messageId!="")
 			{
 				m_message = SyteRelHandler.GetMessage(Convert.ToInt32(messageId));
-			
+			}
+
+			if(m_message!=null)
+			{
 				System.Collections.ArrayList legend = new System.Collections.ArrayList();
 				System.Collections.ArrayList values = new System.Collections.ArrayList();
 				
