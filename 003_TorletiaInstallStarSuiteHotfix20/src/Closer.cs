@@ -140,8 +140,14 @@ namespace Torletia.Install.StarSuite.Hotfix2020
                 DatabaseHelper db = new DatabaseHelper();
                 // The script runs inside the caller's transaction, together with the 2010 hotfix
                 // work.
-                db.ExecuteNonQueryBatch(sstrm, transaction);
-                sstrm.Close();
+                try
+                {
+                    db.ExecuteNonQueryBatch(sstrm, transaction);
+                }
+                finally
+                {
+                    sstrm.Close();
+                }
                 progressForm.SetProgress(100, null);
             }
         }
@@ -207,7 +213,7 @@ namespace Torletia.Install.StarSuite.Hotfix2020
                 string assemblyName = assembly.GetName().Name;
                 string assemblyTokenName = String.Empty;
                 string assemblyTokencultureName = assembly.GetName().CultureInfo.Name;
-                if (assembly.GetName().CultureInfo.IsNeutralCulture)
+                if (assemblyTokencultureName.Length == 0)
                     assemblyTokencultureName = "neutral";
                 StringBuilder sb = new StringBuilder();
                 // The token is written as lowercase hex with two characters per byte. For example,
@@ -236,7 +242,6 @@ namespace Torletia.Install.StarSuite.Hotfix2020
                 }
                 assemblyIdentityNode.SetAttribute("name", assemblyName);
                 assemblyIdentityNode.SetAttribute("publicKeyToken", assemblyTokenName);
-                // An empty culture name leaves any existing culture attribute unchanged.
                 if (!String.IsNullOrEmpty(assemblyTokencultureName))
                     assemblyIdentityNode.SetAttribute("culture", assemblyTokencultureName);
 

@@ -230,7 +230,11 @@ namespace Torletia.Install
 
         private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            OnUnhandledException((Exception)e.ExceptionObject);
+            // An exception of another thread is shown and handled on the window's own thread.
+            if (InvokeRequired)
+                Invoke(new Action<Exception>(OnUnhandledException), (Exception)e.ExceptionObject);
+            else
+                OnUnhandledException((Exception)e.ExceptionObject);
         }
 
         private void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)

@@ -109,8 +109,14 @@ namespace Torletia.Install.SyteRel.Hotfix4110
 
                 StreamReader sr = new StreamReader(spath);
 				Torletia.Install.Wizard.Data.DatabaseHelper dbh = new Torletia.Install.Wizard.Data.DatabaseHelper();
-				dbh.ExecuteNonQueryBatch(sr, transaction);
-				sr.Close();
+				try
+				{
+					dbh.ExecuteNonQueryBatch(sr, transaction);
+				}
+				finally
+				{
+					sr.Close();
+				}
 			}
 
             #endregion
@@ -334,11 +340,10 @@ namespace Torletia.Install.SyteRel.Hotfix4110
 
 					publicKeyToken = builder.ToString();
 				}
-				// An assembly with no culture has an empty name here, so no culture attribute is
-				// written for it.
+				// An assembly with no culture has an empty name here; it is written as "neutral".
 				string cultureName = assembly.GetName().CultureInfo.Name;
 
-				if (assembly.GetName().CultureInfo.IsNeutralCulture)
+				if (cultureName.Length == 0)
 					cultureName = "neutral";
 
 				{

@@ -129,8 +129,14 @@ namespace Torletia.Install.SyteRel.Hotfix4120
 				DatabaseHelper helper = new DatabaseHelper();
 				// The script runs in the wizard's transaction. This method never commits or rolls
 				// back.
-				helper.ExecuteNonQueryBatch(reader, transaction);
-				reader.Close();
+				try
+				{
+					helper.ExecuteNonQueryBatch(reader, transaction);
+				}
+				finally
+				{
+					reader.Close();
+				}
 			}
 			progressForm.SetProgress(100, null);
 			// Determine which optional component files are present
@@ -183,8 +189,14 @@ namespace Torletia.Install.SyteRel.Hotfix4120
 				// The token is passed with the subscriber attribute name as its value.
 				args.Add("$SUBSCRIBER_ATTRIBUTE_NAME$", SYTEREL_SC_ATTRIBUTE_NAME);
 				StreamReader reader = new StreamReader(scdbFile);
-				helper.ExecuteNonQueryBatch(reader, transaction, args);
-				reader.Close();
+				try
+				{
+					helper.ExecuteNonQueryBatch(reader, transaction, args);
+				}
+				finally
+				{
+					reader.Close();
+				}
 			}
 
 			if (hasEpi)
@@ -327,10 +339,9 @@ namespace Torletia.Install.SyteRel.Hotfix4120
 
 				string assemblyName = assembly.GetName().Name;
 				string assemblyPublicKeyToken = String.Empty;
-				// An empty culture name skips the culture attribute below, while a neutral culture
-				// is written as "neutral".
+				// An assembly with no culture has an empty name; it is written as "neutral".
 				string assemblyCulture = assembly.GetName().CultureInfo.Name;
-				if(assembly.GetName().CultureInfo.IsNeutralCulture)
+				if(assemblyCulture.Length == 0)
 				{
 					assemblyCulture = "neutral";
 				}

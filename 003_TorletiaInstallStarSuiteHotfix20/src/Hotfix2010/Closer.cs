@@ -96,8 +96,14 @@ namespace Torletia.Install.StarSuite.Hotfix2010
             {
                 progressForm.SetProgress(50, "Updating Database...");
                 StreamReader sstrm = new StreamReader(Path.Combine(sourceDirectory, "DB\\Hotfix StarSuite " + InstallVersion.ToString() + ".sql"));
-                new DatabaseHelper().ExecuteNonQueryBatch(sstrm, transaction);
-                sstrm.Close();
+                try
+                {
+                    new DatabaseHelper().ExecuteNonQueryBatch(sstrm, transaction);
+                }
+                finally
+                {
+                    sstrm.Close();
+                }
                 progressForm.SetProgress(100, null);
             }
         }
