@@ -8,5 +8,5 @@ mysql -e "DROP DATABASE IF EXISTS syterel; CREATE DATABASE syterel CHARACTER SET
   CREATE USER IF NOT EXISTS 'syterel'@'127.0.0.1' IDENTIFIED BY 'syterel';
   GRANT ALL ON syterel.* TO 'syterel'@'localhost'; GRANT ALL ON syterel.* TO 'syterel'@'127.0.0.1';"
 for f in stubs/*/sql/*.sql */sql/*.sql; do
-  case "$f" in stubs/*/sql/*|[0-9]*/sql/*) mysql syterel < "$f";; esac
+  case "$f" in stubs/*/sql/*|SyteRel.*/sql/*) mysql syterel < "$f";; esac
 done

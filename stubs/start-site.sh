@@ -23,15 +23,15 @@ for p in "$RUN"/*.pid; do
 done
 
 rm -rf "$ROOT"
-cp -r 009_SyteRelCoreWeb/site "$ROOT"
+cp -r SyteRel.Core.Web/site "$ROOT"
 # the other parts' and the stand-ins' site files (mail source views, the CMS stand-in's pages)
-for d in 00[1-8]_*/site stubs/*/site; do cp -r "$d/." "$ROOT/"; done
+for d in SyteRel.*/site stubs/*/site; do cp -r "$d/." "$ROOT/"; done
 # the parts' settings files (Torletia/SyteRel/*.config)
-for d in 0*/Torletia; do cp -r "$d" "$ROOT/"; done
+for d in SyteRel.*/Torletia; do cp -r "$d" "$ROOT/"; done
 mkdir -p "$ROOT/bin"
-cp 009_SyteRelCoreWeb/bin/Debug/*.dll "$ROOT/bin/"
+cp SyteRel.Core.Web/bin/Debug/*.dll "$ROOT/bin/"
 # recipient and mail sources of the other parts, and what they need
-for d in 0*/bin/Debug; do
+for d in SyteRel.*/bin/Debug Torletia.*/bin/Debug; do
   for f in "$d"/*.dll; do
     case "$(basename "$f")" in Torletia.*) ;; *) [ -e "$ROOT/bin/$(basename "$f")" ] || cp "$f" "$ROOT/bin/";; esac
   done
