@@ -24,7 +24,7 @@ namespace SyteRel.Core
 		private string m_fromName;
 		private Guid m_containerId;
 		private Guid m_sourceId;
-		private Guid m_messageId;
+		private Guid m_guid;
 		private DateTime m_createDate = DateTime.Now;
 		private DateTime m_scheduledSendDate = DateTime.MinValue;
 		
@@ -50,7 +50,7 @@ namespace SyteRel.Core
 			string fromName,
 			DateTime scheduledSendDate,
 			DateTime createDate,
-			Guid messageId)
+			Guid guid)
 		{
 			m_id = id;
 			m_subject = subject;
@@ -68,7 +68,7 @@ namespace SyteRel.Core
 			m_fromName = fromName;
 			m_scheduledSendDate = scheduledSendDate;
 			m_createDate = createDate;
-			m_messageId = messageId;
+			m_guid = guid;
 		}
 
 		/// <summary>
@@ -319,11 +319,11 @@ namespace SyteRel.Core
 		{
 			get
 			{
-				return m_messageId;
+				return m_guid;
 			}
 			set
 			{
-				m_messageId = value;
+				m_guid = value;
 			}
 		}
 		#endregion

@@ -171,10 +171,10 @@ namespace SyteRel.Core
 
                 if (settings.GetBrokerPublicKeyRows().Length > 0)
                 {
-                    SettingsData.BrokerPublicKeyRow bpr = settings.GetBrokerPublicKeyRows()[0];
+                    SettingsData.BrokerPublicKeyRow brokerPublicKey = settings.GetBrokerPublicKeyRows()[0];
                     // Only the first broker key and its first RSA row are used; a key element with
                     // no RSAKeyValue child throws here.
-                    rsaKeyValue = bpr.GetRSAKeyValueRows()[0];
+                    rsaKeyValue = brokerPublicKey.GetRSAKeyValueRows()[0];
 
                 }
 

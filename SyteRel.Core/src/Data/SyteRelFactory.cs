@@ -137,10 +137,10 @@ namespace SyteRel.Core.Data
 				if (isAttribute && elementName == "attribute" && xmlReader.NodeType == XmlNodeType.Element)
 				{
 					string id = xmlReader.GetAttribute("id");
-					string name2 = xmlReader.ReadString();
+					string attributeName = xmlReader.ReadString();
 					
 					// the element content is the name of the attribute
-					m_attributes[id] = name2;
+					m_attributes[id] = attributeName;
 				}
 				
 				if (elementName == "attributes" && xmlReader.NodeType == XmlNodeType.EndElement)
@@ -270,9 +270,7 @@ namespace SyteRel.Core.Data
 				m_attributes.Add(i, attributes[i]);
 			}
 
-			RecipientContainer container = source.ImportRecipients(name, new RecipientImportDelegate(GetNextRecipientFromText), site);
-
-			return container;
+			return source.ImportRecipients(name, new RecipientImportDelegate(GetNextRecipientFromText), site);
 		}
 
 		#endregion
@@ -335,8 +333,6 @@ namespace SyteRel.Core.Data
 
 				SyteRelHandler.BuildOrderMail(outputStream, message, email, optimizeForSpamFilter);
 
-				StreamWriter writer = new StreamWriter(outputStream, SyteRelModule.Settings.Encoding);
-				
 				// The CryptoStream holds back the last partial block until FlushFinalBlock.
 				// Without that call, the tail of the order mail would be missing from
 				// untransformedStream.
@@ -517,7 +513,7 @@ namespace SyteRel.Core.Data
 				string spName = "spSyteRelAddBounce";
 				
 				// Add the bounce to the database
-				DatabaseHandler.ExecuteNonQuery(true, spName, (int)message.ID, email);
+				DatabaseHandler.ExecuteNonQuery(true, spName, message.ID, email);
 
 				// Commit the transaction to the database
 				if (!nestedTransaction)
@@ -549,7 +545,7 @@ namespace SyteRel.Core.Data
 				string spName = "spSyteRelAddMessageOpened";
 				
 				// Add the opened message to the database
-				DatabaseHandler.ExecuteNonQuery(true, spName, (int)message.ID, email, message.RecipientContainer.ID);
+				DatabaseHandler.ExecuteNonQuery(true, spName, message.ID, email, message.RecipientContainer.ID);
 
 				// Commit the transaction to the database
 				if (!nestedTransaction)
@@ -571,7 +567,7 @@ namespace SyteRel.Core.Data
 		{
 			string spName = "spSyteRelGetLinksByMessage";
 			
-			using(DbDataReader dr = DatabaseHandler.GetReader(spName, (int)message.ID))
+			using(DbDataReader dr = DatabaseHandler.GetReader(spName, message.ID))
 			{
 				MessageLinkCollection links = new MessageLinkCollection();
 
@@ -691,7 +687,7 @@ namespace SyteRel.Core.Data
 				string spName = "spSyteRelAddMessageLinkClick";
 				
 				// Add the link click to the database
-				DatabaseHandler.ExecuteNonQuery(true, spName, (int)message.ID, email, url, message.RecipientContainer.ID);
+				DatabaseHandler.ExecuteNonQuery(true, spName, message.ID, email, url, message.RecipientContainer.ID);
 
 				// Commit the transaction to the database
 				if (!nestedTransaction)
@@ -716,7 +712,7 @@ namespace SyteRel.Core.Data
 			
 			string spName = "spSyteRelGetBouncedByMessage";
 
-			using (DbDataReader dr = DatabaseHandler.GetReader(spName, (int)message.ID))
+			using (DbDataReader dr = DatabaseHandler.GetReader(spName, message.ID))
 			{
 				while (dr.Read())
 				{
@@ -733,7 +729,7 @@ namespace SyteRel.Core.Data
 			
 			string spName = "spSyteRelGetOpenedByMessage";
 
-			using (DbDataReader dr = DatabaseHandler.GetReader(spName, (int)message.ID))
+			using (DbDataReader dr = DatabaseHandler.GetReader(spName, message.ID))
 			{
 				while (dr.Read())
 				{
@@ -750,7 +746,7 @@ namespace SyteRel.Core.Data
 			
 			string spName = "spSyteRelGetClickedByMessage";
 
-			using (DbDataReader dr = DatabaseHandler.GetReader(spName, (int)message.ID))
+			using (DbDataReader dr = DatabaseHandler.GetReader(spName, message.ID))
 			{
 				while (dr.Read())
 				{
@@ -767,7 +763,7 @@ namespace SyteRel.Core.Data
 			
 			string spName = "spSyteRelGetOpenedPerDay";
 
-			using (DbDataReader dr = DatabaseHandler.GetReader(spName, (int)message.ID))
+			using (DbDataReader dr = DatabaseHandler.GetReader(spName, message.ID))
 			{
 				// The list index is the day of year, and days without rows get 0. Rows must arrive
 				// in ascending day order. Rows (5, day 3) and (2, day 5) give [0,0,0,5,0,2].
@@ -806,7 +802,7 @@ namespace SyteRel.Core.Data
 				string spName = "spSyteRelArchiveMessage";
 				
 				// Archive the message
-				DatabaseHandler.ExecuteNonQuery(spName, (int)message.ID);
+				DatabaseHandler.ExecuteNonQuery(spName, message.ID);
 
 				// Commit the transaction to the database
 				if (!nestedTransaction)
@@ -924,12 +920,12 @@ namespace SyteRel.Core.Data
 
 			DateTime createDate = reader.GetDateTime(12);
 
-			Guid containerId = (Guid)reader.GetGuid(13);
-			Guid sourceId = (Guid)reader.GetGuid(14);
+			Guid containerId = reader.GetGuid(13);
+			Guid sourceId = reader.GetGuid(14);
 
-			Guid messageId = (Guid)reader.GetGuid(16);
+			Guid guid = reader.GetGuid(16);
 
-			return new Message(id, subject, bodyText, bodyHtml, containerId, sourceId, numOfOpened, numOfUniqeOpened, numOfRecipients, numOfBounced, numOfUniqueBounced, numOfClicks, fromAddress, fromName, scheduledSendDate, createDate, messageId);
+			return new Message(id, subject, bodyText, bodyHtml, containerId, sourceId, numOfOpened, numOfUniqeOpened, numOfRecipients, numOfBounced, numOfUniqueBounced, numOfClicks, fromAddress, fromName, scheduledSendDate, createDate, guid);
 		}
 
 		#endregion
