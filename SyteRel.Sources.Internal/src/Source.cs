@@ -40,50 +40,50 @@ namespace SyteRel.Sources.Internal
             // Each method opens, commits or rolls back a transaction only when none was already
             // open. Helpers called from here therefore join this transaction, and one failure
             // undoes the whole import, including the list row.
-            bool t = DatabaseHandler.InTransaction;
-            if (!t) {
+            bool nestedTransaction = DatabaseHandler.InTransaction;
+            if (!nestedTransaction) {
                 DatabaseHandler.BeginTransaction();
             }
             try {
                 
                 RecipientContainer rc = AddRecipientContainer(new RecipientContainer(name, this, site));
                 
-                Recipient r = importDelegate.Invoke();
+                Recipient recipient = importDelegate.Invoke();
                 int recipientCount = 0;
                 // First record must contain the Attribute/Name pairs
-                if (r != null) {
+                if (recipient != null) {
                     int index = 0;
-                    foreach(SyteRel.Core.Attribute a in r.Attributes) {
+                    foreach(SyteRel.Core.Attribute attribute in recipient.Attributes) {
                         // A name repeated within the first record is added once, at its first
                         // position.
-                        if (!(attributes.Contains(a.Name))) {
-                            int attId = AddAttribute(a.Name, index, rc);
-                            attributes.Add(a.Name, attId);
+                        if (!(attributes.Contains(attribute.Name))) {
+                            int attId = AddAttribute(attribute.Name, index, rc);
+                            attributes.Add(attribute.Name, attId);
                             // The index advances only for new names, so orders run 0, 1, 2…
                             // without gaps. For example, names a, b, a, c get orders 0, 1, 2.
                             index++;
                         }
                     }
 
-                // A do-while is used because r is known to be non-null here. The count includes
-                // the first record.
+                // A do-while is used because recipient is known to be non-null here. The count
+                // includes the first record.
                 do {
                     recipientCount++;
-                    AddRecipient(r, rc, attributes);
-                    r = importDelegate.Invoke();
-                } while (r != null);
+                    AddRecipient(recipient, rc, attributes);
+                    recipient = importDelegate.Invoke();
+                } while (recipient != null);
             }
                
                 // The count can only be written after the loop, once every record has been read.
                 UpdateRecipientContainer(rc, recipientCount);
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Commit();
                 }
                 return rc;
             }
             catch (Exception) {
                 // Rethrowing after the rollback lets the caller see the original exception.
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Rollback();
                 }
                 throw;
@@ -188,20 +188,20 @@ namespace SyteRel.Sources.Internal
         /// Sets the flag to isUnsubscribed, so passing false clears an earlier unsubscribe.
         /// </summary>
         public void UnsubcribeRecipient(Recipient recipient, bool isUnsubscribed) {
-            bool t = DatabaseHandler.InTransaction;
-            if (!t) {
+            bool nestedTransaction = DatabaseHandler.InTransaction;
+            if (!nestedTransaction) {
                 DatabaseHandler.BeginTransaction();
             }
             try {
 
                 DatabaseHandler.ExecuteNonQuery(true, "spSyteRelUnsubscribeRecipient", new object[] { recipient.ID, isUnsubscribed });
 
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Commit();
                 }
             }
             catch (Exception) {
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Rollback();
                 }
                 throw;
@@ -209,8 +209,8 @@ namespace SyteRel.Sources.Internal
         }
 
         private int AddAttribute(string name, int order, RecipientContainer rc) {
-            bool t = DatabaseHandler.InTransaction;
-            if (!t) {
+            bool nestedTransaction = DatabaseHandler.InTransaction;
+            if (!nestedTransaction) {
                 DatabaseHandler.BeginTransaction();
             }
             try {
@@ -219,13 +219,13 @@ namespace SyteRel.Sources.Internal
                 // need a boxed Int32.
                 int id = Convert.ToInt32(DatabaseHandler.GetScalar(true, "spSyteRelAddAttribute", new object[] { name, order, rc.ID }));
 
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Commit();
                 }
                 return id;
             }
             catch (Exception) {
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Rollback();
                 }
                 throw;
@@ -234,8 +234,8 @@ namespace SyteRel.Sources.Internal
 
         private void AddRecipient(Recipient recipient, RecipientContainer container, Hashtable attributes) {
 
-            bool t = DatabaseHandler.InTransaction;
-            if (!t) {
+            bool nestedTransaction = DatabaseHandler.InTransaction;
+            if (!nestedTransaction) {
                 DatabaseHandler.BeginTransaction();
             }
             try {
@@ -248,12 +248,12 @@ namespace SyteRel.Sources.Internal
                     AddAttributeValue((int)attributes[attribute.Name], attribute.Value, id);
                     
                 }
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Commit();
                 }
             }
             catch (Exception) {
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Rollback();
                 }
                 throw;
@@ -261,8 +261,8 @@ namespace SyteRel.Sources.Internal
         }
 
         private RecipientContainer AddRecipientContainer(RecipientContainer container) {
-            bool t = DatabaseHandler.InTransaction;
-            if (!t) {
+            bool nestedTransaction = DatabaseHandler.InTransaction;
+            if (!nestedTransaction) {
                 DatabaseHandler.BeginTransaction();
             }
             try {
@@ -272,13 +272,13 @@ namespace SyteRel.Sources.Internal
                 // assigned, such as the creation date.
                 RecipientContainer rc = GetRecipientContainer(rcGuid);
 
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Commit();
                 }
                 return rc;
             }
             catch (Exception) {
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Rollback();
                 }
                 throw;
@@ -286,20 +286,20 @@ namespace SyteRel.Sources.Internal
         }
 
         public void RemoveRecipientContainer(Guid containerId) {
-            bool t = DatabaseHandler.InTransaction;
-            if (!t) {
+            bool nestedTransaction = DatabaseHandler.InTransaction;
+            if (!nestedTransaction) {
                 DatabaseHandler.BeginTransaction();
             }
             try {
 
                 DatabaseHandler.ExecuteNonQuery(true, "spSyteRelRemoveRecipientContainer", new object[] { containerId });
 
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Commit();
                 }
             }
             catch (Exception) {
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Rollback();
                 }
                 throw;
@@ -307,20 +307,20 @@ namespace SyteRel.Sources.Internal
         }
 
         private RecipientContainer UpdateRecipientContainer(RecipientContainer container, int recipientCount) {
-            bool t = DatabaseHandler.InTransaction;
-            if (!t) {
+            bool nestedTransaction = DatabaseHandler.InTransaction;
+            if (!nestedTransaction) {
                 DatabaseHandler.BeginTransaction();
             }
             try {
 
                 DatabaseHandler.ExecuteNonQuery(true, "spSyteRelUpdateRecipientContainer", new object[] { container.ID, container.Name, recipientCount});
                 
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Commit();
                 }
             }
             catch (Exception) {
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Rollback();
                 }
                 throw;
@@ -339,18 +339,18 @@ namespace SyteRel.Sources.Internal
         }
 
         private void AddAttributeValue(int attributeId, string attributeValue, Guid recipientId) {
-            bool t = DatabaseHandler.InTransaction;
-            if (!t) {
+            bool nestedTransaction = DatabaseHandler.InTransaction;
+            if (!nestedTransaction) {
                 DatabaseHandler.BeginTransaction();
             }
             try {
                 DatabaseHandler.ExecuteNonQuery(true, "spSyteRelAddAttributeValue", new object[] { attributeId, recipientId, attributeValue});
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Commit();
                 }
             }
             catch (Exception) {
-                if (!t) {
+                if (!nestedTransaction) {
                     DatabaseHandler.Rollback();
                 }
                 throw;
@@ -368,11 +368,11 @@ namespace SyteRel.Sources.Internal
         private Recipient ConstructRecipient(DbDataReader r, AttributeCollection attributes) {
             Guid id = r.GetGuid(0);
             string email = r.GetString(1);
-            bool isU = r.GetBoolean(2);
+            bool isUnsubscribed = r.GetBoolean(2);
             Guid containerId = r.GetGuid(3);
             if (attributes == null)
                 attributes = GetAttributes(id);
-            return new Recipient(id, email, isU, containerId, attributes);
+            return new Recipient(id, email, isUnsubscribed, containerId, attributes);
         }
 
         

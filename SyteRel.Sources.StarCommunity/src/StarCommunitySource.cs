@@ -307,8 +307,7 @@ namespace SyteRel.Sources.StarCommunity
             string recipientGuidString = user.GetAttributeValue<string>("SyteRelUserGuid", container.Site);
             if (recipientGuidString != null)
             {
-                Recipient recipient = new Recipient(new Guid(recipientGuidString), user.EMail, isUnsubscribed, container.ID, recipientAttributes);
-                return recipient;
+                return new Recipient(new Guid(recipientGuidString), user.EMail, isUnsubscribed, container.ID, recipientAttributes);
             }
             else return null;
         }
@@ -346,7 +345,7 @@ namespace SyteRel.Sources.StarCommunity
             }
         }
 
-        #region 'Event handling
+        #region Event handling
 
         private void SiteHandler_SiteAdded(SiteEventArgs args)
         {
