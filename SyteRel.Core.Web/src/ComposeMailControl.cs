@@ -348,10 +348,10 @@ namespace SyteRel.Core.Web
 
         // check for meta encoding tag
         string metaEncodingPattern = @"<meta\s+(?:[^>]*\s)?http-equiv\s*=\s*""content-type""\s+content\s*=\s*"".*?;\s*charset\s*=\s*(.*?)\s*"".*?>";
-        Match m2 = Regex.Match(text, metaEncodingPattern, RegexOptions.Singleline|RegexOptions.IgnoreCase);
-        if(m2.Success)
+        Match metaMatch = Regex.Match(text, metaEncodingPattern, RegexOptions.Singleline|RegexOptions.IgnoreCase);
+        if(metaMatch.Success)
         {
-          Encoding newEncoding = Encoding.GetEncoding(m2.Groups[1].Value);
+          Encoding newEncoding = Encoding.GetEncoding(metaMatch.Groups[1].Value);
           if(newEncoding!=null)
           {
             if(newEncoding.WebName!=sourceEncoding.WebName)

@@ -21,7 +21,7 @@ namespace SyteRel.Core.Web
 			Message rMessage = null;
 
 			string strIdentifier = null;
-			bool bLinkStat = true;
+			bool bOpened = true;
 
 			try
 			{
@@ -30,14 +30,14 @@ namespace SyteRel.Core.Web
 				strUrl = Server.HtmlDecode(Request.QueryString.Get("url"));
 				strIdentifier = Request.QueryString.Get("id");
 				// op should be true for links in messages opened in mails, journals & fax
-				bLinkStat = Convert.ToBoolean(Request.QueryString.Get("op"));
+				bOpened = Convert.ToBoolean(Request.QueryString.Get("op"));
 
 				if( (intMessageId!=0) && (strIdentifier != null) && (strUrl != null) )
 				{
 					// register click
 					rMessage = SyteRelHandler.GetMessage(intMessageId);
 
-					if(bLinkStat) // link in message opened
+					if(bOpened) // link in message opened
 					{
 						SyteRelHandler.AddOpenedMessage(rMessage, strIdentifier);
 					}

@@ -163,12 +163,12 @@ namespace SyteRel.Core.Web
 
 		private bool CheckIPAccess()
 		{
-			string m_brokerIp = SyteRelModule.Settings.BrokerIP;
+			string brokerIp = SyteRelModule.Settings.BrokerIP;
 			string userHost = HttpContext.Current.Request.UserHostAddress.ToString();
 
-			if( userHost != m_brokerIp )
+			if( userHost != brokerIp )
 			{
-				string strMsg = "Broker IP setting in configuration ("+m_brokerIp+") and Remote IP ("+userHost+") do not match!";
+				string strMsg = "Broker IP setting in configuration ("+brokerIp+") and Remote IP ("+userHost+") do not match!";
 				LogHandler.WriteLogEntry(strMsg, LogEntryType.Warning);
 				return false;
 			}

@@ -128,15 +128,15 @@ namespace SyteRel.Core.Web.Torletia.SyteRel
 			{
 				if(mHref.Groups[1].Success)
 				{
-					m_linkStatUrls.Add((string)mHref.Groups[1].ToString());
+					m_linkStatUrls.Add(mHref.Groups[1].ToString());
 				}
 				else if(mHref.Groups[2].Success)
 				{
-					m_linkStatUrls.Add((string)mHref.Groups[2].ToString());
+					m_linkStatUrls.Add(mHref.Groups[2].ToString());
 				}
 				else if(mHref.Groups[3].Success)
 				{
-					m_linkStatUrls.Add((string)mHref.Groups[3].ToString());
+					m_linkStatUrls.Add(mHref.Groups[3].ToString());
 				}
 				else
 				{
