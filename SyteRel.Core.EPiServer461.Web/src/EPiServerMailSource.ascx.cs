@@ -79,11 +79,11 @@ namespace SyteRel.Core.EP461.Web
                 // when it named a different encoding, so the body no longer declares one it is not in.
                 if (match.Success)
                 {
-                    Encoding encoding2 = Encoding.GetEncoding(match.Groups[1].Value);
-                    if (encoding2 != null && encoding2.WebName != encoding.WebName)
+                    Encoding metaEncoding = Encoding.GetEncoding(match.Groups[1].Value);
+                    if (metaEncoding != null && metaEncoding.WebName != encoding.WebName)
                     {
                         // improper encoding
-                        encoding = encoding2;
+                        encoding = metaEncoding;
                         ms.Seek(0, SeekOrigin.Begin);
                         text = new StreamReader(ms, encoding).ReadToEnd();
                         text = Regex.Replace(text, regexString, "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -119,25 +119,25 @@ namespace SyteRel.Core.EP461.Web
         /// </summary>
         string MakeUrlsAbsolute(string text)
         {
-            string text2;
+            string result;
             MatchEvaluator matchEvaluator = new MatchEvaluator(RegexFixUrl);
 
             Regex regexA = new Regex(@"(?<pre><a\s*[^>]*\s+href\s*=\s*[""']*)(?<url>[^""' >]+)(?<post>[""']*\s*[^>]*>)", RegexOptions.IgnoreCase);
-            text2 = regexA.Replace(text, matchEvaluator);
+            result = regexA.Replace(text, matchEvaluator);
 
             Regex regexImg = new Regex(@"(?<pre><img\s*[^>]*\s+src\s*=\s*[""']*)(?<url>[^""' >]+)(?<post>[""']*\s*[^>]*>)", RegexOptions.IgnoreCase);
-            text2 = regexImg.Replace(text2, matchEvaluator);
+            result = regexImg.Replace(result, matchEvaluator);
 
             Regex regexLink = new Regex(@"(?<pre><link\s*[^>]*\s+href\s*=\s*[""']*)(?<url>[^""' >]+)(?<post>[""']*\s*[^>]*>)", RegexOptions.IgnoreCase);
-            text2 = regexLink.Replace(text2, matchEvaluator);
+            result = regexLink.Replace(result, matchEvaluator);
 
             Regex regexScript = new Regex(@"(?<pre><script\s*[^>]*\s+src\s*=\s*[""']*)(?<url>[^""' >]+)(?<post>[""']*\s*[^>]*>)", RegexOptions.IgnoreCase);
-            text2 = regexScript.Replace(text2, matchEvaluator);
+            result = regexScript.Replace(result, matchEvaluator);
 
             Regex regexFrame = new Regex(@"(?<pre><(?:i)?frame\s*[^>]*\s+src\s*=\s*[""']*)(?<url>[^""' >]+)(?<post>[""']*\s*[^>]*>)", RegexOptions.IgnoreCase);
-            text2 = regexFrame.Replace(text2, matchEvaluator);
+            result = regexFrame.Replace(result, matchEvaluator);
 
-            return text2;
+            return result;
         }
 
         string RegexFixUrl(Match m)
