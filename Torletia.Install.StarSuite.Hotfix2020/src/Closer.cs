@@ -212,9 +212,9 @@ namespace Torletia.Install.StarSuite.Hotfix2020
 
                 string assemblyName = assembly.GetName().Name;
                 string assemblyTokenName = String.Empty;
-                string assemblyTokencultureName = assembly.GetName().CultureInfo.Name;
-                if (assemblyTokencultureName.Length == 0)
-                    assemblyTokencultureName = "neutral";
+                string assemblyCultureName = assembly.GetName().CultureInfo.Name;
+                if (assemblyCultureName.Length == 0)
+                    assemblyCultureName = "neutral";
                 StringBuilder sb = new StringBuilder();
                 // The token is written as lowercase hex with two characters per byte. For example,
                 // the bytes 0x0A, 0xFF give "0aff".
@@ -242,8 +242,8 @@ namespace Torletia.Install.StarSuite.Hotfix2020
                 }
                 assemblyIdentityNode.SetAttribute("name", assemblyName);
                 assemblyIdentityNode.SetAttribute("publicKeyToken", assemblyTokenName);
-                if (!String.IsNullOrEmpty(assemblyTokencultureName))
-                    assemblyIdentityNode.SetAttribute("culture", assemblyTokencultureName);
+                if (!String.IsNullOrEmpty(assemblyCultureName))
+                    assemblyIdentityNode.SetAttribute("culture", assemblyCultureName);
 
                 XmlElement bindingRedirectNode = (XmlElement)dependentAssemblyNode.SelectSingleNode("child::asm:bindingRedirect", asmNs);
                 if (bindingRedirectNode == null)

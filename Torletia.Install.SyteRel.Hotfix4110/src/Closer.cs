@@ -50,15 +50,15 @@ namespace Torletia.Install.SyteRel.Hotfix4110
 			}
 
 			// Get version info
-			Version d0v0r0 = new Version(HOTFIX_VERSION);
+			Version hotfixVersion = new Version(HOTFIX_VERSION);
 			Version sminstalled = new Version(sminstalledversion);
-			m_installDbHotfix = sminstalled < d0v0r0;
+			m_installDbHotfix = sminstalled < hotfixVersion;
 
-			Torletia.Install.Wizard.OverviewCollection x = new Torletia.Install.Wizard.OverviewCollection();
-			x.Add(new Torletia.Install.Wizard.OverviewItem("Update Database", m_installDbHotfix));
-			x.Add(new Torletia.Install.Wizard.OverviewItem("Update Files", true));
+			Torletia.Install.Wizard.OverviewCollection overview = new Torletia.Install.Wizard.OverviewCollection();
+			overview.Add(new Torletia.Install.Wizard.OverviewItem("Update Database", m_installDbHotfix));
+			overview.Add(new Torletia.Install.Wizard.OverviewItem("Update Files", true));
 
-			return x;
+			return overview;
 		}
 
 		/// <summary>
@@ -81,10 +81,10 @@ namespace Torletia.Install.SyteRel.Hotfix4110
 
 			// The manifest resource name must match the embedded zip exactly. It shares its base
 			// name with RESOURCE_NAME.
-			Stream f1 = this.GetType().Assembly.GetManifestResourceStream("Torletia.Install.SyteRel.Hotfix4110.Resources.sm4110.zip");
+			Stream zip = this.GetType().Assembly.GetManifestResourceStream("Torletia.Install.SyteRel.Hotfix4110.Resources.sm4110.zip");
 
 	        progressForm.SetProgress(0, "Unpacking SyteRel™ 4.1.1.0 Hotfix...");
-			Torletia.Install.Wizard.ResourceHandler.DeflateSetupResource(f1, RESOURCE_NAME, progressForm);
+			Torletia.Install.Wizard.ResourceHandler.DeflateSetupResource(zip, RESOURCE_NAME, progressForm);
 
 	        progressForm.SetProgress(0, "Copying files...");
 
@@ -104,7 +104,6 @@ namespace Torletia.Install.SyteRel.Hotfix4110
             // transaction.
             if (m_installDbHotfix)
 			{
-				Torletia.Install.Wizard.Steps.SelectSQLAndIISStep databaseStep = (Torletia.Install.Wizard.Steps.SelectSQLAndIISStep)this.Wizard.GetStep("sqlserver");
                 progressForm.SetProgress(75, "Updating Tables and Stored Procedures...");
 
                 StreamReader sr = new StreamReader(spath);
@@ -145,10 +144,10 @@ namespace Torletia.Install.SyteRel.Hotfix4110
 			{
                 // Get the file zip path.
                 unpackedFilePath = Torletia.Install.Wizard.ResourceHandler.GetSetupResourcePath(RESOURCE_NAME_DS);
-                f1 = this.GetType().Assembly.GetManifestResourceStream("Torletia.Install.SyteRel.Hotfix4110.Resources.sm4110ds.zip");
+                zip = this.GetType().Assembly.GetManifestResourceStream("Torletia.Install.SyteRel.Hotfix4110.Resources.sm4110ds.zip");
 
                 progressForm.SetProgress(0, "Unpacking SyteRel™ 4.1.1.0 Hotfix, DocStar Files...");
-                Torletia.Install.Wizard.ResourceHandler.DeflateSetupResource(f1, RESOURCE_NAME_DS, progressForm);
+                Torletia.Install.Wizard.ResourceHandler.DeflateSetupResource(zip, RESOURCE_NAME_DS, progressForm);
 
                 progressForm.SetProgress(0, "Copying files...");
                 webPath = System.IO.Path.Combine(unpackedFilePath, "Web");
@@ -164,10 +163,10 @@ namespace Torletia.Install.SyteRel.Hotfix4110
 			{
                 // Get the file zip path.
                 unpackedFilePath = Torletia.Install.Wizard.ResourceHandler.GetSetupResourcePath(RESOURCE_NAME_SC);
-                f1 = this.GetType().Assembly.GetManifestResourceStream("Torletia.Install.SyteRel.Hotfix4110.Resources.sm4110sc.zip");
+                zip = this.GetType().Assembly.GetManifestResourceStream("Torletia.Install.SyteRel.Hotfix4110.Resources.sm4110sc.zip");
 
                 progressForm.SetProgress(0, "Unpacking SyteRel™ 4.1.1.0 Hotfix, StarCommunity Files...");
-                Torletia.Install.Wizard.ResourceHandler.DeflateSetupResource(f1, RESOURCE_NAME_SC, progressForm);
+                Torletia.Install.Wizard.ResourceHandler.DeflateSetupResource(zip, RESOURCE_NAME_SC, progressForm);
 
 		        progressForm.SetProgress(0, "Copying files...");
                 webPath = System.IO.Path.Combine(unpackedFilePath, "Web");
@@ -183,10 +182,10 @@ namespace Torletia.Install.SyteRel.Hotfix4110
 			{
                 // Get the file zip path.
                 unpackedFilePath = Torletia.Install.Wizard.ResourceHandler.GetSetupResourcePath(RESOURCE_NAME_EPICMS);
-                f1 = this.GetType().Assembly.GetManifestResourceStream("Torletia.Install.SyteRel.Hotfix4110.Resources.sm4110epicms.zip");
+                zip = this.GetType().Assembly.GetManifestResourceStream("Torletia.Install.SyteRel.Hotfix4110.Resources.sm4110epicms.zip");
 
                 progressForm.SetProgress(0, "Unpacking SyteRel™ 4.1.1.0 Hotfix, EPiServer CMS Files...");
-                Torletia.Install.Wizard.ResourceHandler.DeflateSetupResource(f1, RESOURCE_NAME_EPICMS, progressForm);
+                Torletia.Install.Wizard.ResourceHandler.DeflateSetupResource(zip, RESOURCE_NAME_EPICMS, progressForm);
 
                 progressForm.SetProgress(0, "Copying files...");
                 webPath = System.IO.Path.Combine(unpackedFilePath, "Web");
@@ -202,10 +201,10 @@ namespace Torletia.Install.SyteRel.Hotfix4110
 			{
                 // Get the file zip path.
                 unpackedFilePath = Torletia.Install.Wizard.ResourceHandler.GetSetupResourcePath(RESOURCE_NAME_EPI461);
-                f1 = this.GetType().Assembly.GetManifestResourceStream("Torletia.Install.SyteRel.Hotfix4110.Resources.sm4110epi461.zip");
+                zip = this.GetType().Assembly.GetManifestResourceStream("Torletia.Install.SyteRel.Hotfix4110.Resources.sm4110epi461.zip");
 
                 progressForm.SetProgress(0, "Unpacking SyteRel™ 4.1.1.0 Hotfix, EPiServer 4.61 Files...");
-                Torletia.Install.Wizard.ResourceHandler.DeflateSetupResource(f1, RESOURCE_NAME_EPI461, progressForm);
+                Torletia.Install.Wizard.ResourceHandler.DeflateSetupResource(zip, RESOURCE_NAME_EPI461, progressForm);
 
                 progressForm.SetProgress(0, "Copying files...");
                 webPath = System.IO.Path.Combine(unpackedFilePath, "Web");

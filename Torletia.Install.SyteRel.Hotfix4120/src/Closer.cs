@@ -121,8 +121,6 @@ namespace Torletia.Install.SyteRel.Hotfix4120
 			progressForm.SetProgress(50, null);
 			if (m_installDbHotfix)
 			{
-				// setup for the next step
-				SelectSQLAndIISStep sqlserver = (SelectSQLAndIISStep) Wizard.GetStep("sqlserver");
 				progressForm.SetProgress(75, "Updating Tables and Stored Procedures...");
 				// run the hotfix affecting the database
 				StreamReader reader = new StreamReader(dbFile);
